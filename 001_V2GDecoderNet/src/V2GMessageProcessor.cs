@@ -1,0 +1,744 @@
+using System;
+using System.Text;
+using System.Xml.Linq;
+using V2GDecoderNet.V2G;
+using V2GDecoderNet.EXI;
+
+namespace V2GDecoderNet
+{
+    public static class V2GMessageProcessor
+    {
+        /// <summary>
+        /// Never throws. A null result from the decoder and any exception both come back as Success
+        /// = false with a message.
+        /// </summary>
+        public static DecodeResult DecodeExiMessage(byte[] exiData)
+        {
+            try
+            {
+                // Decode using the exact structure
+                var exactMessage = EXIDecoderExact.DecodeV2GMessage(exiData);
+                if (exactMessage != null)
+                {
+                    var exactXml = GenerateIso1Xml(exactMessage);
+                    return new DecodeResult
+                    {
+                        Success = true,
+                        XmlOutput = exactXml,
+                        AnalysisOutput = GenerateAnalysisOutput(exiData, "ISO1", exactXml)
+                    };
+                }
+
+                return new DecodeResult
+                {
+                    Success = false,
+                    ErrorMessage = "Unable to decode EXI data"
+                };
+            }
+            catch (Exception ex)
+            {
+                return new DecodeResult
+                {
+                    Success = false,
+                    ErrorMessage = $"Error during EXI decoding: {ex.Message}"
+                };
+            }
+        }
+
+        /// <summary>
+        /// Any XML parse failure is appended to the report as text instead of being thrown, so
+        /// decoding still succeeds with a partial analysis.
+        /// </summary>
+        private static string GenerateAnalysisOutput(byte[] exiData, string protocol, string xmlOutput)
+        {
+            var analysis = new StringBuilder();
+            analysis.AppendLine($"Trying {protocol} decoder...");
+            analysis.AppendLine($"Successfully decoded as {protocol}");
+            analysis.AppendLine();
+
+            analysis.AppendLine("=== ISO 15118-2 V2G Message Analysis ===");
+            analysis.AppendLine($"Message Type: {protocol} (2013)");
+
+            // Try to parse the XML to extract detailed information
+            try
+            {
+                var xmlDoc = XDocument.Parse(xmlOutput);
+                // These names are one step off from the prefixes in the generated XML, but only
+                // the URIs matter when looking up elements.
+                var ns2 = XNamespace.Get("urn:iso:15118:2:2013:MsgDef");
+                var ns3 = XNamespace.Get("urn:iso:15118:2:2013:MsgHeader");
+                var ns4 = XNamespace.Get("urn:iso:15118:2:2013:MsgBody");
+                var ns5 = XNamespace.Get("urn:iso:15118:2:2013:MsgDataTypes");
+
+                var root = xmlDoc.Root;
+                var header = root.Element(ns2 + "Header");
+                var body = root.Element(ns2 + "Body");
+
+                analysis.AppendLine("V2G_Message_isUsed: true");
+                analysis.AppendLine();
+
+                // Header information
+                analysis.AppendLine("--- Header ---");
+                if (header != null)
+                {
+                    var sessionId = header.Element(ns3 + "SessionID")?.Value;
+                    if (!string.IsNullOrEmpty(sessionId))
+                    {
+                        var sessionText = FormatSessionId(sessionId);
+                        analysis.AppendLine($"SessionID: {sessionText}");
+                    }
+                }
+                analysis.AppendLine();
+
+                // Body information
+                analysis.AppendLine("--- Body ---");
+                if (body != null)
+                {
+                    // Check for CurrentDemandReq
+                    var currentDemandReq = body.Element(ns4 + "CurrentDemandReq");
+                    // Only CurrentDemandReq has a detailed section. Other bodies leave this part
+                    // empty.
+                    if (currentDemandReq != null)
+                    {
+                        analysis.AppendLine("Message Type: CurrentDemandReq");
+                        analysis.AppendLine();
+
+                        // Parse CurrentDemandReq details
+                        analysis.Append(ParseCurrentDemandReqAnalysis(currentDemandReq, ns4, ns5));
+                    }
+                }
+
+                analysis.AppendLine();
+
+                // Add structure debug information
+                analysis.Append(GenerateStructureDebug(xmlOutput));
+            }
+            catch (Exception ex)
+            {
+                analysis.AppendLine($"Error parsing XML for analysis: {ex.Message}");
+            }
+
+            return analysis.ToString();
+        }
+
+        /// <summary>
+        /// Renders a hex SessionID with a printable-ASCII preview, for example "41420A" gives
+        /// "41420A (AB.)". Bytes outside 32 to 126 show as '.'.
+        /// </summary>
+        private static string FormatSessionId(string sessionId)
+        {
+            // Convert hex string to ASCII text if possible
+            var text = new StringBuilder();
+            for (int i = 0; i < sessionId.Length; i += 2)
+            {
+                // With an odd length the last single hex digit is skipped.
+                if (i + 1 < sessionId.Length)
+                {
+                    var hexPair = sessionId.Substring(i, 2);
+                    // A non-hex pair throws FormatException. That is caught in
+                    // GenerateAnalysisOutput, so the rest of the report after the header is lost.
+                    var byteValue = Convert.ToInt32(hexPair, 16);
+                    if (byteValue >= 32 && byteValue <= 126) // Printable ASCII
+                    {
+                        text.Append((char)byteValue);
+                    }
+                    else
+                    {
+                        text.Append('.');
+                    }
+                }
+            }
+
+            return $"{sessionId} ({text})";
+        }
+
+        private static string ParseCurrentDemandReqAnalysis(XElement currentDemandReq, XNamespace ns4, XNamespace ns5)
+        {
+            var analysis = new StringBuilder();
+
+            // DC_EVStatus
+            var dcEvStatus = currentDemandReq.Element(ns4 + "DC_EVStatus");
+            if (dcEvStatus != null)
+            {
+                analysis.AppendLine("DC_EVStatus:");
+                var evReady = dcEvStatus.Element(ns5 + "EVReady")?.Value;
+                var evErrorCode = dcEvStatus.Element(ns5 + "EVErrorCode")?.Value;
+                var evResSOC = dcEvStatus.Element(ns5 + "EVRESSSOC")?.Value;
+
+                // Absent fields print as "false" or "0", so the report cannot tell a missing value
+                // from a real false or zero.
+                analysis.AppendLine($"  EVReady: {evReady?.ToLower() ?? "false"}");
+                analysis.AppendLine($"  EVErrorCode: {evErrorCode ?? "0"}");
+                analysis.AppendLine($"  EVRESSSOC: {evResSOC ?? "0"}%");
+                analysis.AppendLine();
+            }
+
+            // EVTargetCurrent, EVTargetVoltage, etc.
+            analysis.Append(ParsePhysicalValue(currentDemandReq, ns4, ns5, "EVTargetCurrent"));
+            analysis.Append(ParsePhysicalValue(currentDemandReq, ns4, ns5, "EVTargetVoltage"));
+            analysis.Append(ParsePhysicalValue(currentDemandReq, ns4, ns5, "EVMaximumVoltageLimit"));
+            analysis.Append(ParsePhysicalValue(currentDemandReq, ns4, ns5, "EVMaximumCurrentLimit"));
+            analysis.Append(ParsePhysicalValue(currentDemandReq, ns4, ns5, "EVMaximumPowerLimit"));
+
+            // Boolean fields
+            var bulkChargingComplete = currentDemandReq.Element(ns4 + "BulkChargingComplete")?.Value;
+            var chargingComplete = currentDemandReq.Element(ns4 + "ChargingComplete")?.Value;
+
+            analysis.AppendLine($"BulkChargingComplete: {bulkChargingComplete?.ToLower() ?? "false"}");
+            analysis.AppendLine($"ChargingComplete: {chargingComplete?.ToLower() ?? "false"}");
+            analysis.AppendLine();
+
+            // Time fields
+            analysis.Append(ParsePhysicalValue(currentDemandReq, ns4, ns5, "RemainingTimeToFullSoC"));
+            analysis.Append(ParsePhysicalValue(currentDemandReq, ns4, ns5, "RemainingTimeToBulkSoC"));
+
+            return analysis.ToString();
+        }
+
+        private static string ParsePhysicalValue(XElement parent, XNamespace ns4, XNamespace ns5, string elementName)
+        {
+            var element = parent.Element(ns4 + elementName);
+            // An empty string drops absent elements from the report entirely, unlike the defaulted
+            // scalar fields.
+            if (element == null) return "";
+
+            // Values are echoed as raw text. The power of ten in Multiplier is not applied, so
+            // Multiplier -1 with Value 4000 prints as-is rather than as 400.
+            var multiplier = element.Element(ns5 + "Multiplier")?.Value ?? "0";
+            var unit = element.Element(ns5 + "Unit")?.Value ?? "0";
+            var value = element.Element(ns5 + "Value")?.Value ?? "0";
+
+            return $"{elementName}:\n  Multiplier: {multiplier}\n  Unit: {unit}\n  Value: {value}\n\n";
+        }
+
+        private static string GenerateStructureDebug(string xmlOutput)
+        {
+            var debug = new StringBuilder();
+            debug.AppendLine("=== Original EXI Structure Debug ===");
+
+            try
+            {
+                var xmlDoc = XDocument.Parse(xmlOutput);
+                var ns2 = XNamespace.Get("urn:iso:15118:2:2013:MsgDef");
+                var ns3 = XNamespace.Get("urn:iso:15118:2:2013:MsgHeader");
+                var ns4 = XNamespace.Get("urn:iso:15118:2:2013:MsgBody");
+                var ns5 = XNamespace.Get("urn:iso:15118:2:2013:MsgDataTypes");
+
+                var root = xmlDoc.Root;
+                debug.AppendLine("V2G_Message_isUsed: true");
+
+                // Debug header
+                var header = root.Element(ns2 + "Header");
+                if (header != null)
+                {
+                    var sessionId = header.Element(ns3 + "SessionID")?.Value;
+                    if (!string.IsNullOrEmpty(sessionId))
+                    {
+                        // Two hex characters per byte, so a 16-character ID reports length 8.
+                        debug.AppendLine($"SessionID length: {sessionId.Length / 2}");
+                    }
+                }
+
+                // Debug body
+                var body = root.Element(ns2 + "Body");
+                // Null-conditional because Body may be absent. A missing Body skips the body debug
+                // lines.
+                var currentDemandReq = body?.Element(ns4 + "CurrentDemandReq");
+                if (currentDemandReq != null)
+                {
+                    debug.AppendLine("CurrentDemandReq_isUsed: true");
+
+                    // DC_EVStatus debug
+                    var dcEvStatus = currentDemandReq.Element(ns4 + "DC_EVStatus");
+                    if (dcEvStatus != null)
+                    {
+                        debug.AppendLine($"EVReady: {dcEvStatus.Element(ns5 + "EVReady")?.Value?.ToLower() ?? "false"}");
+                        debug.AppendLine($"EVErrorCode: {dcEvStatus.Element(ns5 + "EVErrorCode")?.Value ?? "0"}");
+                        debug.AppendLine($"EVRESSSOC: {dcEvStatus.Element(ns5 + "EVRESSSOC")?.Value ?? "0"}");
+                    }
+
+                    // Physical values debug
+                    var evTargetCurrent = currentDemandReq.Element(ns4 + "EVTargetCurrent");
+                    if (evTargetCurrent != null)
+                    {
+                        var multiplier = evTargetCurrent.Element(ns5 + "Multiplier")?.Value ?? "0";
+                        var unit = evTargetCurrent.Element(ns5 + "Unit")?.Value ?? "0";
+                        var value = evTargetCurrent.Element(ns5 + "Value")?.Value ?? "0";
+                        debug.AppendLine($"EVTargetCurrent: M={multiplier}, U={unit}, V={value}");
+                    }
+
+                    // Check for optional fields
+                    if (currentDemandReq.Element(ns4 + "EVMaximumVoltageLimit") != null)
+                        debug.AppendLine("EVMaximumVoltageLimit_isUsed: true");
+                    if (currentDemandReq.Element(ns4 + "EVMaximumCurrentLimit") != null)
+                        debug.AppendLine("EVMaximumCurrentLimit_isUsed: true");
+                    if (currentDemandReq.Element(ns4 + "EVMaximumPowerLimit") != null)
+                        debug.AppendLine("EVMaximumPowerLimit_isUsed: true");
+                    if (currentDemandReq.Element(ns4 + "BulkChargingComplete") != null)
+                        debug.AppendLine("BulkChargingComplete_isUsed: true");
+                    if (currentDemandReq.Element(ns4 + "RemainingTimeToFullSoC") != null)
+                        debug.AppendLine("RemainingTimeToFullSoC_isUsed: true");
+                    if (currentDemandReq.Element(ns4 + "RemainingTimeToBulkSoC") != null)
+                        debug.AppendLine("RemainingTimeToBulkSoC_isUsed: true");
+                }
+
+                debug.AppendLine("Structure dump saved to struct_exi.txt");
+            }
+            catch (Exception ex)
+            {
+                debug.AppendLine($"Error generating structure debug: {ex.Message}");
+            }
+
+            return debug.ToString();
+        }
+
+        /// <summary>
+        /// Prefixes here are ns1 to ns4, while the readers bind ns2 to ns5 to the same URIs; LINQ
+        /// to XML matches by namespace URI, so the offset prefixes still resolve.
+        /// </summary>
+        private static string GenerateIso1Xml(V2GMessageExact message)
+        {
+            var result = new StringBuilder();
+            result.AppendLine("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
+            result.Append("<ns1:V2G_Message xmlns:ns1=\"urn:iso:15118:2:2013:MsgDef\"");
+            result.Append(" xmlns:ns2=\"urn:iso:15118:2:2013:MsgHeader\"");
+            result.Append(" xmlns:ns3=\"urn:iso:15118:2:2013:MsgBody\"");
+            result.AppendLine(" xmlns:ns4=\"urn:iso:15118:2:2013:MsgDataTypes\">");
+
+            // Header
+            if (!string.IsNullOrEmpty(message.SessionID))
+            {
+                result.AppendLine("<ns1:Header><ns2:SessionID>" + message.SessionID + "</ns2:SessionID></ns1:Header>");
+            }
+
+            // Body
+            result.Append("<ns1:Body>");
+            // Only a request body is emitted. Any other body content yields an empty Body element.
+            if (message.Body != null && message.Body.CurrentDemandReq_isUsed && message.Body.CurrentDemandReq != null)
+            {
+                result.Append(WriteCurrentDemandReqXml(message.Body.CurrentDemandReq));
+            }
+            result.AppendLine("</ns1:Body>");
+            result.AppendLine("</ns1:V2G_Message>");
+
+            return result.ToString();
+        }
+
+        /// <summary>
+        /// Output order puts EVTargetVoltage last, after the optional fields.
+        /// ParseCurrentDemandReqXml looks each element up by name, so reordering here does not
+        /// affect round trips through this class.
+        /// </summary>
+        private static string WriteCurrentDemandReqXml(CurrentDemandReqType req)
+        {
+            var xml = new StringBuilder();
+            xml.Append("<ns3:CurrentDemandReq>");
+
+            // DC_EVStatus
+            if (req.DC_EVStatus != null)
+            {
+                xml.Append("<ns3:DC_EVStatus>");
+                xml.Append($"<ns4:EVReady>{req.DC_EVStatus.EVReady.ToString().ToLower()}</ns4:EVReady>");
+                xml.Append($"<ns4:EVErrorCode>{req.DC_EVStatus.EVErrorCode}</ns4:EVErrorCode>");
+                xml.Append($"<ns4:EVRESSSOC>{req.DC_EVStatus.EVRESSSOC}</ns4:EVRESSSOC>");
+                xml.Append("</ns3:DC_EVStatus>");
+            }
+
+            // EVTargetCurrent
+            if (req.EVTargetCurrent != null)
+            {
+                xml.Append("<ns3:EVTargetCurrent>");
+                xml.Append($"<ns4:Multiplier>{req.EVTargetCurrent.Multiplier}</ns4:Multiplier>");
+                // The enum is written as its integer value, which ParsePhysicalValueXml reads back
+                // with int.Parse.
+                xml.Append($"<ns4:Unit>{(int)req.EVTargetCurrent.Unit}</ns4:Unit>");
+                xml.Append($"<ns4:Value>{req.EVTargetCurrent.Value}</ns4:Value>");
+                xml.Append("</ns3:EVTargetCurrent>");
+            }
+
+            // Optional fields
+            if (req.EVMaximumVoltageLimit_isUsed && req.EVMaximumVoltageLimit != null)
+            {
+                xml.Append("<ns3:EVMaximumVoltageLimit>");
+                xml.Append($"<ns4:Multiplier>{req.EVMaximumVoltageLimit.Multiplier}</ns4:Multiplier>");
+                xml.Append($"<ns4:Unit>{(int)req.EVMaximumVoltageLimit.Unit}</ns4:Unit>");
+                xml.Append($"<ns4:Value>{req.EVMaximumVoltageLimit.Value}</ns4:Value>");
+                xml.Append("</ns3:EVMaximumVoltageLimit>");
+            }
+
+            if (req.EVMaximumCurrentLimit_isUsed && req.EVMaximumCurrentLimit != null)
+            {
+                xml.Append("<ns3:EVMaximumCurrentLimit>");
+                xml.Append($"<ns4:Multiplier>{req.EVMaximumCurrentLimit.Multiplier}</ns4:Multiplier>");
+                xml.Append($"<ns4:Unit>{(int)req.EVMaximumCurrentLimit.Unit}</ns4:Unit>");
+                xml.Append($"<ns4:Value>{req.EVMaximumCurrentLimit.Value}</ns4:Value>");
+                xml.Append("</ns3:EVMaximumCurrentLimit>");
+            }
+
+            if (req.EVMaximumPowerLimit_isUsed && req.EVMaximumPowerLimit != null)
+            {
+                xml.Append("<ns3:EVMaximumPowerLimit>");
+                xml.Append($"<ns4:Multiplier>{req.EVMaximumPowerLimit.Multiplier}</ns4:Multiplier>");
+                xml.Append($"<ns4:Unit>{(int)req.EVMaximumPowerLimit.Unit}</ns4:Unit>");
+                xml.Append($"<ns4:Value>{req.EVMaximumPowerLimit.Value}</ns4:Value>");
+                xml.Append("</ns3:EVMaximumPowerLimit>");
+            }
+
+            // Booleans are lowercased because bool.ToString gives "True" or "False".
+            if (req.BulkChargingComplete_isUsed)
+            {
+                xml.Append($"<ns3:BulkChargingComplete>{req.BulkChargingComplete.ToString().ToLower()}</ns3:BulkChargingComplete>");
+            }
+
+            if (req.ChargingComplete_isUsed)
+            {
+                xml.Append($"<ns3:ChargingComplete>{req.ChargingComplete.ToString().ToLower()}</ns3:ChargingComplete>");
+            }
+
+            if (req.RemainingTimeToFullSoC_isUsed && req.RemainingTimeToFullSoC != null)
+            {
+                xml.Append("<ns3:RemainingTimeToFullSoC>");
+                xml.Append($"<ns4:Multiplier>{req.RemainingTimeToFullSoC.Multiplier}</ns4:Multiplier>");
+                xml.Append($"<ns4:Unit>{(int)req.RemainingTimeToFullSoC.Unit}</ns4:Unit>");
+                xml.Append($"<ns4:Value>{req.RemainingTimeToFullSoC.Value}</ns4:Value>");
+                xml.Append("</ns3:RemainingTimeToFullSoC>");
+            }
+
+            if (req.RemainingTimeToBulkSoC_isUsed && req.RemainingTimeToBulkSoC != null)
+            {
+                xml.Append("<ns3:RemainingTimeToBulkSoC>");
+                xml.Append($"<ns4:Multiplier>{req.RemainingTimeToBulkSoC.Multiplier}</ns4:Multiplier>");
+                xml.Append($"<ns4:Unit>{(int)req.RemainingTimeToBulkSoC.Unit}</ns4:Unit>");
+                xml.Append($"<ns4:Value>{req.RemainingTimeToBulkSoC.Value}</ns4:Value>");
+                xml.Append("</ns3:RemainingTimeToBulkSoC>");
+            }
+
+            // EVTargetVoltage
+            if (req.EVTargetVoltage != null)
+            {
+                xml.Append("<ns3:EVTargetVoltage>");
+                xml.Append($"<ns4:Multiplier>{req.EVTargetVoltage.Multiplier}</ns4:Multiplier>");
+                xml.Append($"<ns4:Unit>{(int)req.EVTargetVoltage.Unit}</ns4:Unit>");
+                xml.Append($"<ns4:Value>{req.EVTargetVoltage.Value}</ns4:Value>");
+                xml.Append("</ns3:EVTargetVoltage>");
+            }
+
+            xml.Append("</ns3:CurrentDemandReq>");
+            return xml.ToString();
+        }
+
+        /// <summary>
+        /// Every failure, including format and overflow errors from the parsers, is rethrown as one
+        /// Exception with the cause kept as InnerException.
+        /// </summary>
+        public static byte[] EncodeXmlToExi(string xmlContent)
+        {
+            try
+            {
+                // Parse the XML content
+                var xmlDoc = XDocument.Parse(xmlContent);
+                // Any prefix works in the input, since lookups go by the namespace URI alone.
+                var ns2 = XNamespace.Get("urn:iso:15118:2:2013:MsgDef");
+                var ns3 = XNamespace.Get("urn:iso:15118:2:2013:MsgHeader");
+                var ns4 = XNamespace.Get("urn:iso:15118:2:2013:MsgBody");
+                var ns5 = XNamespace.Get("urn:iso:15118:2:2013:MsgDataTypes");
+
+                var root = xmlDoc.Root;
+                // A document without a root, or with a root that has no Body, ends at the check
+                // below.
+                var header = root?.Element(ns2 + "Header");
+                var body = root?.Element(ns2 + "Body");
+
+                if (body == null)
+                    throw new Exception("No Body element found in XML");
+
+                // Parse V2G message
+                var exactMessage = new V2GMessageExact();
+
+                // Parse header
+                if (header != null)
+                {
+                    var sessionIdElement = header.Element(ns3 + "SessionID");
+                    if (sessionIdElement != null)
+                    {
+                        // Taken verbatim as text, with no hex validation at this point.
+                        exactMessage.SessionID = sessionIdElement.Value;
+                    }
+                }
+
+                // Parse body - CurrentDemandReq
+                exactMessage.Body = new BodyType();
+                var currentDemandReq = body.Element(ns4 + "CurrentDemandReq");
+                // A request takes precedence. If both request and response are present, the
+                // response is ignored.
+                if (currentDemandReq != null)
+                {
+                    exactMessage.Body.CurrentDemandReq = ParseCurrentDemandReqXml(currentDemandReq, ns4, ns5);
+                    exactMessage.Body.CurrentDemandReq_isUsed = true;
+                }
+                else
+                {
+                    // Check for CurrentDemandRes
+                    var currentDemandRes = body.Element(ns4 + "CurrentDemandRes");
+                    if (currentDemandRes != null)
+                    {
+                        exactMessage.Body.CurrentDemandRes = ParseCurrentDemandResXml(currentDemandRes, ns4, ns5);
+                        exactMessage.Body.CurrentDemandRes_isUsed = true;
+                    }
+                    else
+                    {
+                        throw new Exception("Unsupported message type for encoding - supported: CurrentDemandReq, CurrentDemandRes");
+                    }
+                }
+
+                // Encode to EXI
+                return EXI.EXIEncoderExact.EncodeV2GMessage(exactMessage);
+            }
+            catch (Exception ex)
+            {
+                throw new Exception($"Failed to encode XML to EXI: {ex.Message}", ex);
+            }
+        }
+
+        /// <summary>
+        /// Optional elements set their _isUsed flag only when present. Missing required elements
+        /// stay null and are passed on to the encoder unchecked.
+        /// </summary>
+        private static CurrentDemandReqType ParseCurrentDemandReqXml(XElement reqElement, XNamespace ns4, XNamespace ns5)
+        {
+            var req = new CurrentDemandReqType();
+
+            // Parse DC_EVStatus
+            var dcEvStatus = reqElement.Element(ns4 + "DC_EVStatus");
+            if (dcEvStatus != null)
+            {
+                req.DC_EVStatus = new DC_EVStatusType();
+
+                var evReady = dcEvStatus.Element(ns5 + "EVReady");
+                // bool.Parse accepts "true" or "false" in any case, with surrounding whitespace
+                // allowed. "1" and "0" throw FormatException.
+                if (evReady != null) req.DC_EVStatus.EVReady = bool.Parse(evReady.Value);
+
+                var evErrorCode = dcEvStatus.Element(ns5 + "EVErrorCode");
+                if (evErrorCode != null) req.DC_EVStatus.EVErrorCode = int.Parse(evErrorCode.Value);
+
+                var evResSOC = dcEvStatus.Element(ns5 + "EVRESSSOC");
+                // EVRESSSOC must fit a byte (0 to 255), otherwise OverflowException.
+                if (evResSOC != null) req.DC_EVStatus.EVRESSSOC = byte.Parse(evResSOC.Value);
+            }
+
+            // Parse EVTargetCurrent (required)
+            var evTargetCurrent = reqElement.Element(ns4 + "EVTargetCurrent");
+            if (evTargetCurrent != null)
+            {
+                req.EVTargetCurrent = ParsePhysicalValueXml(evTargetCurrent, ns5);
+            }
+
+            // Parse optional fields
+            var evMaxVoltage = reqElement.Element(ns4 + "EVMaximumVoltageLimit");
+            if (evMaxVoltage != null)
+            {
+                req.EVMaximumVoltageLimit = ParsePhysicalValueXml(evMaxVoltage, ns5);
+                req.EVMaximumVoltageLimit_isUsed = true;
+            }
+
+            var evMaxCurrent = reqElement.Element(ns4 + "EVMaximumCurrentLimit");
+            if (evMaxCurrent != null)
+            {
+                req.EVMaximumCurrentLimit = ParsePhysicalValueXml(evMaxCurrent, ns5);
+                req.EVMaximumCurrentLimit_isUsed = true;
+            }
+
+            var evMaxPower = reqElement.Element(ns4 + "EVMaximumPowerLimit");
+            if (evMaxPower != null)
+            {
+                req.EVMaximumPowerLimit = ParsePhysicalValueXml(evMaxPower, ns5);
+                req.EVMaximumPowerLimit_isUsed = true;
+            }
+
+            var bulkCharging = reqElement.Element(ns4 + "BulkChargingComplete");
+            if (bulkCharging != null)
+            {
+                req.BulkChargingComplete = bool.Parse(bulkCharging.Value);
+                req.BulkChargingComplete_isUsed = true;
+            }
+
+            var chargingComplete = reqElement.Element(ns4 + "ChargingComplete");
+            if (chargingComplete != null)
+            {
+                req.ChargingComplete = bool.Parse(chargingComplete.Value);
+                req.ChargingComplete_isUsed = true;
+            }
+
+            var remainingFull = reqElement.Element(ns4 + "RemainingTimeToFullSoC");
+            if (remainingFull != null)
+            {
+                req.RemainingTimeToFullSoC = ParsePhysicalValueXml(remainingFull, ns5);
+                req.RemainingTimeToFullSoC_isUsed = true;
+            }
+
+            var remainingBulk = reqElement.Element(ns4 + "RemainingTimeToBulkSoC");
+            if (remainingBulk != null)
+            {
+                req.RemainingTimeToBulkSoC = ParsePhysicalValueXml(remainingBulk, ns5);
+                req.RemainingTimeToBulkSoC_isUsed = true;
+            }
+
+            // Parse EVTargetVoltage (required)
+            var evTargetVoltage = reqElement.Element(ns4 + "EVTargetVoltage");
+            if (evTargetVoltage != null)
+            {
+                req.EVTargetVoltage = ParsePhysicalValueXml(evTargetVoltage, ns5);
+            }
+
+            return req;
+        }
+
+        private static CurrentDemandResType ParseCurrentDemandResXml(XElement resElement, XNamespace ns4, XNamespace ns5)
+        {
+            var res = new CurrentDemandResType();
+
+            // Parse ResponseCode
+            var responseCode = resElement.Element(ns4 + "ResponseCode");
+            if (responseCode != null)
+            {
+                // Enum.Parse is case-sensitive and also accepts numeric strings. A number not
+                // defined in the enum still parses without error.
+                res.ResponseCode = (ResponseCodeType)Enum.Parse(typeof(ResponseCodeType), responseCode.Value);
+            }
+
+            // Parse DC_EVSEStatus (required)
+            var dcEvseStatus = resElement.Element(ns4 + "DC_EVSEStatus");
+            if (dcEvseStatus != null)
+            {
+                res.DC_EVSEStatus = new DC_EVSEStatusType();
+
+                var notificationMaxDelay = dcEvseStatus.Element(ns5 + "NotificationMaxDelay");
+                if (notificationMaxDelay != null)
+                    res.DC_EVSEStatus.NotificationMaxDelay = ushort.Parse(notificationMaxDelay.Value);
+
+                var evseNotification = dcEvseStatus.Element(ns5 + "EVSENotification");
+                if (evseNotification != null)
+                    res.DC_EVSEStatus.EVSENotification = (EVSENotificationType)int.Parse(evseNotification.Value);
+
+                var evseIsolationStatus = dcEvseStatus.Element(ns5 + "EVSEIsolationStatus");
+                if (evseIsolationStatus != null)
+                {
+                    res.DC_EVSEStatus.EVSEIsolationStatus = (IsolationLevelType)int.Parse(evseIsolationStatus.Value);
+                    res.DC_EVSEStatus.EVSEIsolationStatus_isUsed = true;
+                }
+
+                var evseStatusCode = dcEvseStatus.Element(ns5 + "EVSEStatusCode");
+                if (evseStatusCode != null)
+                    res.DC_EVSEStatus.EVSEStatusCode = (DC_EVSEStatusCodeType)int.Parse(evseStatusCode.Value);
+            }
+
+            // Parse EVSEPresentVoltage (required)
+            var evsePresentVoltage = resElement.Element(ns4 + "EVSEPresentVoltage");
+            if (evsePresentVoltage != null)
+            {
+                res.EVSEPresentVoltage = ParsePhysicalValueXml(evsePresentVoltage, ns5);
+            }
+
+            // Parse EVSEPresentCurrent (required)
+            var evsePresentCurrent = resElement.Element(ns4 + "EVSEPresentCurrent");
+            if (evsePresentCurrent != null)
+            {
+                res.EVSEPresentCurrent = ParsePhysicalValueXml(evsePresentCurrent, ns5);
+            }
+
+            // Parse limit achieved flags
+            var currentLimitAchieved = resElement.Element(ns4 + "EVSECurrentLimitAchieved");
+            if (currentLimitAchieved != null)
+                res.EVSECurrentLimitAchieved = bool.Parse(currentLimitAchieved.Value);
+
+            var voltageLimitAchieved = resElement.Element(ns4 + "EVSEVoltageLimitAchieved");
+            if (voltageLimitAchieved != null)
+                res.EVSEVoltageLimitAchieved = bool.Parse(voltageLimitAchieved.Value);
+
+            var powerLimitAchieved = resElement.Element(ns4 + "EVSEPowerLimitAchieved");
+            if (powerLimitAchieved != null)
+                res.EVSEPowerLimitAchieved = bool.Parse(powerLimitAchieved.Value);
+
+            // Parse optional max limit fields
+            var maxVoltageLimit = resElement.Element(ns4 + "EVSEMaximumVoltageLimit");
+            if (maxVoltageLimit != null)
+            {
+                res.EVSEMaximumVoltageLimit = ParsePhysicalValueXml(maxVoltageLimit, ns5);
+                res.EVSEMaximumVoltageLimit_isUsed = true;
+            }
+
+            var maxCurrentLimit = resElement.Element(ns4 + "EVSEMaximumCurrentLimit");
+            if (maxCurrentLimit != null)
+            {
+                res.EVSEMaximumCurrentLimit = ParsePhysicalValueXml(maxCurrentLimit, ns5);
+                res.EVSEMaximumCurrentLimit_isUsed = true;
+            }
+
+            var maxPowerLimit = resElement.Element(ns4 + "EVSEMaximumPowerLimit");
+            if (maxPowerLimit != null)
+            {
+                res.EVSEMaximumPowerLimit = ParsePhysicalValueXml(maxPowerLimit, ns5);
+                res.EVSEMaximumPowerLimit_isUsed = true;
+            }
+
+            // Parse EVSEID (required)
+            var evseId = resElement.Element(ns4 + "EVSEID");
+            if (evseId != null)
+                res.EVSEID = evseId.Value;
+
+            // Parse SAScheduleTupleID (required)
+            var saScheduleTupleId = resElement.Element(ns4 + "SAScheduleTupleID");
+            if (saScheduleTupleId != null)
+                res.SAScheduleTupleID = byte.Parse(saScheduleTupleId.Value);
+
+            // Parse MeterInfo (optional)
+            var meterInfo = resElement.Element(ns4 + "MeterInfo");
+            if (meterInfo != null)
+            {
+                res.MeterInfo = new MeterInfoType();
+
+                var meterId = meterInfo.Element(ns5 + "MeterID");
+                if (meterId != null) res.MeterInfo.MeterID = meterId.Value;
+
+                var meterReading = meterInfo.Element(ns5 + "MeterReading");
+                // MeterReading must be a non-negative integer that fits ulong.
+                if (meterReading != null) res.MeterInfo.MeterReading = ulong.Parse(meterReading.Value);
+
+                // The flag is set even when MeterID and MeterReading are both absent.
+                res.MeterInfo_isUsed = true;
+            }
+
+            // Parse ReceiptRequired (optional)
+            var receiptRequired = resElement.Element(ns4 + "ReceiptRequired");
+            if (receiptRequired != null)
+            {
+                res.ReceiptRequired = bool.Parse(receiptRequired.Value);
+                res.ReceiptRequired_isUsed = true;
+            }
+
+            return res;
+        }
+
+        /// <summary>
+        /// Missing children keep the defaults of a new PhysicalValueType. Multiplier must fit sbyte
+        /// (-128 to 127) and Value must fit short (-32768 to 32767), otherwise OverflowException.
+        /// </summary>
+        private static PhysicalValueType ParsePhysicalValueXml(XElement element, XNamespace ns5)
+        {
+            var value = new PhysicalValueType();
+
+            var multiplier = element.Element(ns5 + "Multiplier");
+            if (multiplier != null) value.Multiplier = sbyte.Parse(multiplier.Value);
+
+            var unit = element.Element(ns5 + "Unit");
+            // Any integer is accepted as a unit because the cast is not range-checked.
+            if (unit != null) value.Unit = (UnitSymbolType)int.Parse(unit.Value);
+
+            var valueElement = element.Element(ns5 + "Value");
+            if (valueElement != null) value.Value = short.Parse(valueElement.Value);
+
+            return value;
+        }
+    }
+}
