@@ -25,9 +25,8 @@ namespace V2GDecoderNet.EXI
                 
                 // Write EXI header exactly like C implementation
                 stream.WriteNBitUnsignedInteger(8, 128);  // 0x80
-                // The header takes 23 bits in all (8 + 8 + 7), so the body starts partway through
+                // The header takes 15 bits in all (8 + 7), so the body starts partway through
                 // a byte and not on a byte boundary.
-                stream.WriteNBitUnsignedInteger(8, 152);  // 0x98  
                 stream.WriteNBitUnsignedInteger(7, 76);   // 0x4C
                 
                 // Encode document structure
@@ -256,11 +255,11 @@ namespace V2GDecoderNet.EXI
         /// </summary>
         private static void EncodeOptionalElements278(BitOutputStreamExact stream, CurrentDemandReqType req)
         {
-            // From this point only BulkChargingComplete or ChargingComplete can follow, so one bit
-            // selects between them.
+            // From this point only BulkChargingComplete or ChargingComplete can follow, and a
+            // choice of two takes a 2-bit code in this grammar.
             if (req.BulkChargingComplete_isUsed)
             {
-                stream.WriteNBitUnsignedInteger(1, 0);  // BulkChargingComplete
+                stream.WriteNBitUnsignedInteger(2, 0);  // BulkChargingComplete
                 stream.WriteNBitUnsignedInteger(1, 0);  // Boolean content
                 stream.WriteNBitUnsignedInteger(1, req.BulkChargingComplete ? 1 : 0);
                 stream.WriteNBitUnsignedInteger(1, 0);  // END_ELEMENT
@@ -268,7 +267,7 @@ namespace V2GDecoderNet.EXI
             }
             else
             {
-                stream.WriteNBitUnsignedInteger(1, 1);  // ChargingComplete
+                stream.WriteNBitUnsignedInteger(2, 1);  // ChargingComplete
                 stream.WriteNBitUnsignedInteger(1, 0);  // Boolean content
                 stream.WriteNBitUnsignedInteger(1, req.ChargingComplete ? 1 : 0);
                 stream.WriteNBitUnsignedInteger(1, 0);  // END_ELEMENT
@@ -398,12 +397,12 @@ namespace V2GDecoderNet.EXI
             stream.WriteNBitUnsignedInteger(1, 0);  // first prefix bit  
             // Multiplier, Unit and Value must stay in this order, because the decoder reads them
             // back in the same sequence.
-            EncodeInteger8(stream, value.Multiplier);  // Value after prefix
+            stream.WriteNBitUnsignedInteger(3, value.Multiplier + 3);  // bounded -3..3, as Multiplier + 3
             
             // Unit encoding: 000 [3-bit unit] 000
-            stream.WriteNBitUnsignedInteger(1, 0);  // continuation control bit
-            stream.WriteNBitUnsignedInteger(1, 0);  // first prefix bit
-            stream.WriteNBitUnsignedInteger(1, 0);  // second prefix bit
+            stream.WriteNBitUnsignedInteger(1, 0);  // END_ELEMENT Multiplier
+            stream.WriteNBitUnsignedInteger(1, 0);  // START_ELEMENT Unit
+            stream.WriteNBitUnsignedInteger(1, 0);  // CHARACTERS
             // The unit gets 3 bits, so only enum values 0 to 7 survive.
             stream.WriteNBitUnsignedInteger(3, (int)value.Unit);  // 3-bit enum value
             stream.WriteNBitUnsignedInteger(1, 0);  // continuation control bit

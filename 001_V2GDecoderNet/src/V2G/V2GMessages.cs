@@ -47,23 +47,6 @@ public enum ResponseCodeType
 }
 
 /// <summary>
-/// ISO 15118-2 Unit Symbol Type
-/// </summary>
-public enum UnitSymbolType
-{
-    h = 0,    // hours
-    m = 1,    // meters
-    s = 2,    // seconds
-    A = 3,    // amperes
-    Ah = 4,   // ampere-hours
-    V = 5,    // voltage
-    VA = 6,   // volt-amperes
-    W = 7,    // watts
-    W_s_ = 8, // watt-seconds
-    Wh = 9    // watt-hours
-}
-
-/// <summary>
 /// DC EVSE Status Code enumeration
 /// </summary>
 public enum DC_EVSEStatusCodeType
@@ -76,27 +59,6 @@ public enum DC_EVSEStatusCodeType
     EVSE_EmergencyShutdown = 5,
     EVSE_Malfunction = 6,
     EVSE_ChargingComplete = 7
-}
-
-/// <summary>
-/// EVSE Notification enumeration
-/// </summary>
-public enum EVSENotificationType
-{
-    None = 0,
-    StopCharging = 1,
-    ReNegotiation = 2
-}
-
-/// <summary>
-/// Isolation Level enumeration
-/// </summary>
-public enum IsolationLevelType
-{
-    Invalid = 0,
-    Valid = 1,
-    Warning = 2,
-    Fault = 3
 }
 
 #endregion
