@@ -157,8 +157,8 @@ namespace V2GDecoderNet
         }
 
         /// <summary>
-        /// The testParams argument is only echoed, and the built test message does not affect the
-        /// bytes that are written.
+        /// The testParams argument is only echoed; the bytes written are the built test message,
+        /// encoded as a CurrentDemandRes body.
         /// </summary>
         static void EncodeFileExact(string testParams, string outputFile = null)
         {
@@ -167,8 +167,11 @@ namespace V2GDecoderNet
             // Create test message
             var testMessage = CreateTestMessage();
             
-            // Exact encode - simplified for now
-            byte[] exiData = new byte[] { 0x80 }; // Basic EXI header placeholder
+            // Exact encode
+            var message = new V2GMessageExact();
+            message.Body.CurrentDemandRes = testMessage;
+            message.Body.CurrentDemandRes_isUsed = true;
+            byte[] exiData = EXI.EXIEncoderExact.EncodeV2GMessage(message);
             
             // Write output
             if (outputFile == null)
@@ -188,7 +191,7 @@ namespace V2GDecoderNet
         /// Decodes the file's EXI body and compares it byte for byte with the re-encoded result.
         /// Debug files are written next to the input only when the two differ.
         /// </summary>
-        static void RunExactRoundtripTest(string inputFile)
+        static bool RunExactRoundtripTest(string inputFile)
         {
             Console.WriteLine($"Running exact roundtrip test on: {inputFile}");
             
@@ -209,7 +212,7 @@ namespace V2GDecoderNet
             var decodedMessage = EXIDecoderExact.DecodeV2GMessage(exiData);
             Console.WriteLine("Decoded EXI to message structure");
 
-            byte[] encodedData = new byte[] { 0x80 }; // Placeholder for now
+            byte[] encodedData = EXI.EXIEncoderExact.EncodeV2GMessage(decodedMessage);
             Console.WriteLine($"Encoded message to EXI: {encodedData.Length} bytes");
 
             // Compare
@@ -242,6 +245,7 @@ namespace V2GDecoderNet
             
             Console.WriteLine();
             Console.WriteLine(identical ? "✓ Exact roundtrip test PASSED" : "✗ Exact roundtrip test FAILED");
+            return identical;
         }
 
         /// <summary>
@@ -264,10 +268,9 @@ namespace V2GDecoderNet
                     Console.WriteLine($"\n--- Testing {testFile} ---");
                     try
                     {
-                        RunExactRoundtripTest(fullPath);
-                        // A file counts as passed whenever the test returns without throwing, even
-                        // if it reported the bytes as different.
-                        passed++;
+                        // A file counts as passed only when the re-encoded bytes are identical.
+                        if (RunExactRoundtripTest(fullPath))
+                            passed++;
                     }
                     catch (Exception ex)
                     {
