@@ -47,9 +47,7 @@ namespace V2GDecoderNetFx
 
                 // Demonstrate EXI encoding
                 byte[] exiData = CreateSimpleExi(xmlContent);
-                // ChangeExtension adds a leading dot, so "test1.exi" becomes "test1._netfx.exi"
-                // rather than "test1_netfx.exi".
-                string outputExi = Path.ChangeExtension(inputFile, "_netfx.exi");
+                string outputExi = Path.ChangeExtension(inputFile, null) + "_netfx.exi";
                 File.WriteAllBytes(outputExi, exiData);
                 Console.WriteLine($"Created EXI: {outputExi} ({exiData.Length} bytes)");
 
