@@ -171,15 +171,12 @@ namespace V2GDecoderNet.Tests
             Assert.True(errorCode == ex.ErrorCode, what);
         }
 
-        // The stream ends in the header byte, in a fixed-width field and inside a variable-length
-        // integer (the SessionID length).
-        [Theory]
-        [InlineData(0)]
-        [InlineData(20)]
-        [InlineData(3)]
-        public void TruncatedStreamThrowsUnexpectedEndOfStream(int length)
+        // The stream ends inside a variable-length integer, the SessionID length; ProgramTests
+        // cut it in the header byte and in a fixed-width field.
+        [Fact]
+        public void StreamEndingInAVariableLengthIntegerThrowsUnexpectedEndOfStream()
         {
-            var ex = Assert.Throws<EXIExceptionExact>(() => EXIDecoderExact.DecodeV2GMessage(Programs.SampleBody(1)[..length]));
+            var ex = Assert.Throws<EXIExceptionExact>(() => EXIDecoderExact.DecodeV2GMessage(Programs.SampleBody(1)[..3]));
             Assert.Equal(EXIErrorCodesExact.EXI_ERROR_UNEXPECTED_END_OF_STREAM, ex.ErrorCode);
         }
     }
