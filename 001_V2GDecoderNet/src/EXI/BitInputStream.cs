@@ -85,12 +85,9 @@ namespace V2GDecoderNet.EXI
             
             do
             {
-                // Each octet is read whole from _position, ignoring any partly consumed bit
-                // offset.
-                if (_position >= _size)
-                    throw new EXIException(-10);
-
-                byte octet = _buffer[_position++];
+                // Each octet is read byte aligned, as BitOutputStream.WriteUnsignedInteger writes
+                // it; ReadByte skips the rest of a partly consumed byte.
+                byte octet = ReadByte();
                 hasContinuation = (octet & 0x80) != 0;
                 
                 // Accumulate 7 bits with the correct shift for big-endian

@@ -85,13 +85,14 @@ namespace V2GDecoderNet.EXI
             var bytes = new List<byte>();
             
             // Chunks are collected low first with the continuation flag on every one but the
-            // highest, then written high first. Example: 300 becomes 0x82 0x2C.
+            // lowest, then written high first, so the flag ends on the last octet written.
+            // Example: 300 becomes 0x82 0x2C.
             while (value != 0)
             {
                 byte octet = (byte)(value & 0x7F);
                 value >>= 7;
                 
-                if (value != 0)
+                if (bytes.Count != 0)
                     octet |= 0x80;
                 
                 bytes.Add(octet);

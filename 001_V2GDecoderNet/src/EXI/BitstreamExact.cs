@@ -13,6 +13,7 @@ namespace V2GDecoderNet.EXI
         public int Position { get; set; }       // Instead of size_t pos
         public byte Buffer { get; set; }        // Instead of unsigned char buffer
         public byte Capacity { get; set; }      // Instead of unsigned char capacity
+        private readonly bool _forWriting;      // Reset restores the starting Capacity, 8 or 0
         
         /// <summary>
         /// A stream built for reading starts with Capacity 0, which means no bits are buffered yet.
@@ -38,6 +39,7 @@ namespace V2GDecoderNet.EXI
             // A stream built for writing starts with Capacity 8, which means an empty byte with 8
             // free bits.
             Capacity = 8;
+            _forWriting = true;
         }
         
         /// <summary>
@@ -47,7 +49,7 @@ namespace V2GDecoderNet.EXI
         {
             Position = 0;
             Buffer = 0;
-            Capacity = 0;
+            Capacity = (byte)(_forWriting ? 8 : 0);
         }
         
         /// <summary>
