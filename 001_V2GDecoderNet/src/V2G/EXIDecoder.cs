@@ -203,7 +203,7 @@ public class EXIDecoder
         uint code = inputStream.ReadBits(2); // 2-bit event codes for basic V2G
         
         // Two bits give only four codes (0-3), so the default arm can never be taken. Code 3 here
-        // means END_DOCUMENT, while the encoder also writes 3 for ATTRIBUTE.
+        // means END_DOCUMENT; DecodeAttributes reads the encoder's code 3 for ATTRIBUTE.
         return new EventCode
         {
             Event = code switch
@@ -235,7 +235,19 @@ public class EXIDecoder
     /// </summary>
     private void DecodeAttributes(BitInputStream inputStream, StringBuilder xmlBuilder)
     {
-        // Attributes are not decoded
+        // EXIEncoder writes each attribute right after the element name as code 3, the name and
+        // the value; code 3 anywhere else is END_DOCUMENT, so it is only taken as one here.
+        while (!inputStream.IsEOF)
+        {
+            int position = inputStream.Position, bitPosition = inputStream.BitPosition;
+            if (inputStream.ReadBits(2) != 3)
+            {
+                inputStream.SetPosition(position, bitPosition);
+                return;
+            }
+            string name = DecodeCharacters(inputStream);
+            xmlBuilder.Append($" {name}=\"{XmlEscape(DecodeCharacters(inputStream))}\"");
+        }
     }
     
     /// <summary>

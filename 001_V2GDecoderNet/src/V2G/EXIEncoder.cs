@@ -207,8 +207,8 @@ public class EXIEncoder
         };
         
         // START_DOCUMENT shares code 0 with START_ELEMENT, and ATTRIBUTE shares code 3 with
-        // END_DOCUMENT; a reader that gets 3 after an attribute event will read it as end of
-        // document.
+        // END_DOCUMENT; EXIDecoder tells them apart by place, reading 3 as an attribute only
+        // right after an element name.
         outputStream.WriteBits(code, 2); // 2-bit event codes
     }
     

@@ -3,7 +3,7 @@ namespace V2GDecoderNet.V2G
     public static class Grammar
     {
         /// <summary>
-        /// Grammar step numbers for CurrentDemandRes, running in element order from 317 to 331.
+        /// Grammar step numbers for CurrentDemandRes, running in element order from 317 to 332.
         /// Each step's number is the previous one plus one, so a decoder can advance by
         /// incrementing.
         /// </summary>
@@ -22,15 +22,15 @@ namespace V2GDecoderNet.V2G
         public const int CurrentDemandRes_EVSEMaximumCurrentLimit = 326;
         public const int CurrentDemandRes_EVSEMaximumPowerLimit = 327;
         public const int CurrentDemandRes_EVSEID = 328;
-        public const int CurrentDemandRes_SAScheduleTupleID = 328;
+        public const int CurrentDemandRes_SAScheduleTupleID = 329;
         /// <summary>
         /// Second choice point, reached before the optional MeterInfo element.
         /// </summary>
-        public const int CurrentDemandRes_OptionalElements2 = 329;
-        public const int CurrentDemandRes_MeterInfo = 330;
+        public const int CurrentDemandRes_OptionalElements2 = 330;
+        public const int CurrentDemandRes_MeterInfo = 331;
         /// <summary>
         /// Final step, reached after all required and optional elements have been handled.
         /// </summary>
-        public const int CurrentDemandRes_End = 331;
+        public const int CurrentDemandRes_End = 332;
     }
 }

@@ -137,11 +137,12 @@ public static class V2GProtocol
         }
         
         // Check for IPv6
+        bool nextIsTcp = false;
         if (analysis.HasEthernetHeader && data.Length >= offset + 40)
         {
             byte version = (byte)((data[offset] >> 4) & 0x0F);
-            // If the next header is not TCP, the offset stays on the IPv6 header while
-            // HasIPv6Header is still true, so the TCP check then reads IPv6 bytes.
+            // If the next header is not TCP, the offset stays on the IPv6 header, so the V2GTP
+            // check then reads IPv6 bytes.
             if (version == 6)
             {
                 analysis.HasIPv6Header = true;
@@ -149,6 +150,7 @@ public static class V2GProtocol
                 if (nextHeader == IPV6_NEXT_HEADER_TCP)
                 {
                     offset += 40; // IPv6 header is 40 bytes
+                    nextIsTcp = true;
                 }
             }
         }
@@ -156,10 +158,9 @@ public static class V2GProtocol
         // Check for TCP
         if (analysis.HasIPv6Header && data.Length >= offset + 20)
         {
-            // Only the destination port is compared with 15118, so packets sent from port 15118
-            // are not marked as TCP.
-            ushort dstPort = (ushort)((data[offset + 2] << 8) | data[offset + 3]);
-            if (dstPort == TCP_V2G_PORT)
+            // The IPv6 next header marks TCP; the ports are not compared, since the charger sends
+            // from its port and a session may use the TCP port announced in discovery.
+            if (nextIsTcp)
             {
                 analysis.HasTCPHeader = true;
                 // The high nibble of byte 12 is the header length in 32-bit words; for example
