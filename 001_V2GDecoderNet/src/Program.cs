@@ -267,10 +267,9 @@ namespace V2GDecoderNet
                 // unchanged.
                 if (payloadType == V2G_PAYLOAD_ISO_DIN_SAP || payloadType == V2G_PAYLOAD_ISO2)
                 {
-                    // 8 + payloadLength is computed as uint, so a declared length near
-                    // uint.MaxValue wraps to a small value and can pass this check; the (int)
-                    // casts below then go negative for lengths above int.MaxValue.
-                    if (8 + payloadLength <= inputData.Length)
+                    // 8 + payloadLength is computed as long, so a declared length near
+                    // uint.MaxValue cannot wrap past this check into the (int) casts below.
+                    if (8L + payloadLength <= inputData.Length)
                     {
                         byte[] exiBody = new byte[(int)payloadLength];
                         Array.Copy(inputData, 8, exiBody, 0, (int)payloadLength);
