@@ -1,4 +1,5 @@
 using System;
+using System.Security;
 using System.Text;
 using System.Xml.Linq;
 using V2GDecoderNet.V2G;
@@ -313,10 +314,14 @@ namespace V2GDecoderNet
 
             // Body
             result.Append("<ns1:Body>");
-            // Only a request body is emitted. Any other body content yields an empty Body element.
+            // A request or a response body is emitted; the decoder reads no other body.
             if (message.Body != null && message.Body.CurrentDemandReq_isUsed && message.Body.CurrentDemandReq != null)
             {
                 result.Append(WriteCurrentDemandReqXml(message.Body.CurrentDemandReq));
+            }
+            else if (message.Body != null && message.Body.CurrentDemandRes_isUsed && message.Body.CurrentDemandRes != null)
+            {
+                result.Append(WriteCurrentDemandResXml(message.Body.CurrentDemandRes));
             }
             result.AppendLine("</ns1:Body>");
             result.AppendLine("</ns1:V2G_Message>");
@@ -425,6 +430,70 @@ namespace V2GDecoderNet
 
             xml.Append("</ns3:CurrentDemandReq>");
             return xml.ToString();
+        }
+
+        /// <summary>
+        /// Writes the elements that ParseCurrentDemandResXml reads, in schema order. Enums other
+        /// than ResponseCode are written as integers, as the parser reads them; MeterInfo's
+        /// fields are written when set, as the encoder writes them.
+        /// </summary>
+        private static string WriteCurrentDemandResXml(CurrentDemandResType res)
+        {
+            var xml = new StringBuilder();
+            xml.Append("<ns3:CurrentDemandRes>");
+            xml.Append($"<ns3:ResponseCode>{res.ResponseCode}</ns3:ResponseCode>");
+
+            var status = res.DC_EVSEStatus;
+            xml.Append("<ns3:DC_EVSEStatus>");
+            xml.Append($"<ns4:NotificationMaxDelay>{status.NotificationMaxDelay}</ns4:NotificationMaxDelay>");
+            xml.Append($"<ns4:EVSENotification>{(int)status.EVSENotification}</ns4:EVSENotification>");
+            if (status.EVSEIsolationStatus_isUsed)
+                xml.Append($"<ns4:EVSEIsolationStatus>{(int)status.EVSEIsolationStatus}</ns4:EVSEIsolationStatus>");
+            xml.Append($"<ns4:EVSEStatusCode>{(int)status.EVSEStatusCode}</ns4:EVSEStatusCode>");
+            xml.Append("</ns3:DC_EVSEStatus>");
+
+            WritePhysicalValueXml(xml, "EVSEPresentVoltage", res.EVSEPresentVoltage);
+            WritePhysicalValueXml(xml, "EVSEPresentCurrent", res.EVSEPresentCurrent);
+            xml.Append($"<ns3:EVSECurrentLimitAchieved>{res.EVSECurrentLimitAchieved.ToString().ToLower()}</ns3:EVSECurrentLimitAchieved>");
+            xml.Append($"<ns3:EVSEVoltageLimitAchieved>{res.EVSEVoltageLimitAchieved.ToString().ToLower()}</ns3:EVSEVoltageLimitAchieved>");
+            xml.Append($"<ns3:EVSEPowerLimitAchieved>{res.EVSEPowerLimitAchieved.ToString().ToLower()}</ns3:EVSEPowerLimitAchieved>");
+            if (res.EVSEMaximumVoltageLimit_isUsed)
+                WritePhysicalValueXml(xml, "EVSEMaximumVoltageLimit", res.EVSEMaximumVoltageLimit);
+            if (res.EVSEMaximumCurrentLimit_isUsed)
+                WritePhysicalValueXml(xml, "EVSEMaximumCurrentLimit", res.EVSEMaximumCurrentLimit);
+            if (res.EVSEMaximumPowerLimit_isUsed)
+                WritePhysicalValueXml(xml, "EVSEMaximumPowerLimit", res.EVSEMaximumPowerLimit);
+            xml.Append($"<ns3:EVSEID>{SecurityElement.Escape(res.EVSEID)}</ns3:EVSEID>");
+            xml.Append($"<ns3:SAScheduleTupleID>{res.SAScheduleTupleID}</ns3:SAScheduleTupleID>");
+
+            if (res.MeterInfo_isUsed)
+            {
+                var meter = res.MeterInfo;
+                xml.Append("<ns3:MeterInfo>");
+                xml.Append($"<ns4:MeterID>{SecurityElement.Escape(meter.MeterID)}</ns4:MeterID>");
+                if (meter.MeterReading != 0) xml.Append($"<ns4:MeterReading>{meter.MeterReading}</ns4:MeterReading>");
+                if (meter.SigMeterReading != 0) xml.Append($"<ns4:SigMeterReading>{meter.SigMeterReading}</ns4:SigMeterReading>");
+                if (!string.IsNullOrEmpty(meter.MeterStatus)) xml.Append($"<ns4:MeterStatus>{SecurityElement.Escape(meter.MeterStatus)}</ns4:MeterStatus>");
+                if (meter.TMeter != 0) xml.Append($"<ns4:TMeter>{meter.TMeter}</ns4:TMeter>");
+                xml.Append("</ns3:MeterInfo>");
+            }
+
+            if (res.ReceiptRequired_isUsed)
+            {
+                xml.Append($"<ns3:ReceiptRequired>{res.ReceiptRequired.ToString().ToLower()}</ns3:ReceiptRequired>");
+            }
+
+            xml.Append("</ns3:CurrentDemandRes>");
+            return xml.ToString();
+        }
+
+        private static void WritePhysicalValueXml(StringBuilder xml, string name, PhysicalValueType value)
+        {
+            xml.Append($"<ns3:{name}>");
+            xml.Append($"<ns4:Multiplier>{value.Multiplier}</ns4:Multiplier>");
+            xml.Append($"<ns4:Unit>{(int)value.Unit}</ns4:Unit>");
+            xml.Append($"<ns4:Value>{value.Value}</ns4:Value>");
+            xml.Append($"</ns3:{name}>");
         }
 
         /// <summary>
@@ -704,6 +773,15 @@ namespace V2GDecoderNet
                 var meterReading = meterInfo.Element(ns5 + "MeterReading");
                 // MeterReading must be a non-negative integer that fits ulong.
                 if (meterReading != null) res.MeterInfo.MeterReading = ulong.Parse(meterReading.Value);
+
+                var sigMeterReading = meterInfo.Element(ns5 + "SigMeterReading");
+                if (sigMeterReading != null) res.MeterInfo.SigMeterReading = sbyte.Parse(sigMeterReading.Value);
+
+                var meterStatus = meterInfo.Element(ns5 + "MeterStatus");
+                if (meterStatus != null) res.MeterInfo.MeterStatus = meterStatus.Value;
+
+                var tMeter = meterInfo.Element(ns5 + "TMeter");
+                if (tMeter != null) res.MeterInfo.TMeter = long.Parse(tMeter.Value);
 
                 // The flag is set even when MeterID and MeterReading are both absent.
                 res.MeterInfo_isUsed = true;
