@@ -161,7 +161,7 @@ namespace V2GDecoderNet.Tests
         [InlineData("isolation status code 3", 5, 16, 0x04, EXIErrorCodesExact.EXI_ERROR_UNKNOWN_EVENT)]
         [InlineData("limit code 7 where EVSEID is due", 5, 26, 0x02, EXIErrorCodesExact.EXI_ERROR_UNKNOWN_EVENT)]
         [InlineData("ReceiptRequired code 3", 5, 30, 0x10, EXIErrorCodesExact.EXI_ERROR_UNKNOWN_EVENT)]
-        [InlineData("MeterInfo field code 12", 4, 59, 0x80 >> 3, EXIErrorCodesExact.EXI_ERROR_UNKNOWN_EVENT)]
+        [InlineData("MeterInfo end code 7", 4, 58, 0x01, EXIErrorCodesExact.EXI_ERROR_UNKNOWN_EVENT)]
         public void MalformedStreamThrowsItsErrorCode(string what, int sample, int index, int bits, int errorCode)
         {
             byte[] body = Programs.SampleBody(sample);

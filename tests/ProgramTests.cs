@@ -41,17 +41,21 @@ namespace V2GDecoderNet.Tests
             Assert.Equal("-1,4,3980", PhysicalValue(req, "EVTargetVoltage"));
         }
 
-        [Fact]
-        public void EncodeWritesTheStandardBytesAndDecodesBackToTheSameXml()
+        // 1 is the standard request; 4 a response with two limits, EVSEID, MeterInfo and
+        // ReceiptRequired, whose event codes shrink with the grammar
+        [Theory]
+        [InlineData(1)]
+        [InlineData(4)]
+        public void EncodeWritesTheSampleBytesAndDecodesBackToTheSameXml(int sample)
         {
             string dir = Programs.NewTempDirectory();
             string xmlFile = Path.Combine(dir, "req.xml");
-            byte[] xml = Programs.Run(Programs.Main, dir, "-decode", Programs.Sample(1)).Stdout;
+            byte[] xml = Programs.Run(Programs.Main, dir, "-decode", Programs.Sample(sample)).Stdout;
             File.WriteAllBytes(xmlFile, xml);
 
             var (exitCode, exi, _) = Programs.Run(Programs.Main, dir, "-encode", xmlFile);
             Assert.Equal(0, exitCode);
-            Assert.Equal(Programs.SampleBody(1), exi);
+            Assert.Equal(Programs.SampleBody(sample), exi);
 
             File.WriteAllBytes(Path.Combine(dir, "req.exi"), exi);
             Assert.Equal(xml, Programs.Run(Programs.Main, dir, "-decode", "req.exi").Stdout);

@@ -277,50 +277,58 @@ namespace V2GDecoderNet.EXI
         /// <summary>
         /// Twin of EXIEncoderExact.EncodeCurrentDemandResOptionalElements: the limits come in the
         /// order voltage, current, power, then EVSEID, SAScheduleTupleID, MeterInfo and
-        /// ReceiptRequired
+        /// ReceiptRequired. Each code counts from the first element still open, in as many bits
+        /// as the encoder writes there.
         /// </summary>
         private static void DecodeCurrentDemandResOptionalElements(BitInputStreamExact stream, CurrentDemandResType res)
         {
-            int code = ReadBits(stream, 3);
+            int open = 0, width = 3;
+            int code = ReadBits(stream, width);
             if (code == 0)
             {
                 res.EVSEMaximumVoltageLimit = DecodePhysicalValueType(stream);
                 res.EVSEMaximumVoltageLimit_isUsed = true;
-                code = ReadBits(stream, 3);
+                open = 1; width = 2;
+                code = ReadBits(stream, width);
             }
-            if (code == 1)
+            if (code == 1 - open)
             {
                 res.EVSEMaximumCurrentLimit = DecodePhysicalValueType(stream);
                 res.EVSEMaximumCurrentLimit_isUsed = true;
-                code = ReadBits(stream, 3);
+                open = 2; width = 2;
+                code = ReadBits(stream, width);
             }
-            if (code == 2)
+            if (code == 2 - open)
             {
                 res.EVSEMaximumPowerLimit = DecodePhysicalValueType(stream);
                 res.EVSEMaximumPowerLimit_isUsed = true;
-                code = ReadBits(stream, 3);
+                open = 3; width = 1;
+                code = ReadBits(stream, width);
             }
-            if (code != 3)
-                throw UnknownEvent("EVSEID (3)", code);
+            if (code != 3 - open)
+                throw UnknownEvent($"EVSEID ({3 - open})", code);
             res.EVSEID = DecodeString(stream);
 
             res.SAScheduleTupleID = (byte)(ReadBits(stream, 8) + 1);
 
+            // After MeterInfo, ReceiptRequired is 0 and the end 1
+            open = 0;
             code = ReadBits(stream, 2);
             if (code == 0)
             {
                 res.MeterInfo = DecodeMeterInfo(stream);
                 res.MeterInfo_isUsed = true;
+                open = 1;
                 code = ReadBits(stream, 2);
             }
-            if (code == 1)
+            if (code == 1 - open)
             {
                 res.ReceiptRequired = DecodeBoolean(stream);
                 res.ReceiptRequired_isUsed = true;
             }
-            else if (code != 2)
+            else if (code != 2 - open)
             {
-                throw UnknownEvent("ReceiptRequired (1) or END (2)", code);
+                throw UnknownEvent($"ReceiptRequired ({1 - open}) or END ({2 - open})", code);
             }
         }
 
@@ -364,7 +372,8 @@ namespace V2GDecoderNet.EXI
 
         /// <summary>
         /// Twin of EXIEncoderExact.EncodeMeterInfo: the optional fields come in the order
-        /// MeterReading (0), SigMeterReading (1), MeterStatus (2), TMeter (3), then the end (4)
+        /// MeterReading, SigMeterReading, MeterStatus, TMeter, then the end; each code counts from
+        /// the first field still open, in as many bits as the encoder writes there
         /// </summary>
         private static MeterInfoType DecodeMeterInfo(BitInputStreamExact stream)
         {
@@ -373,35 +382,40 @@ namespace V2GDecoderNet.EXI
             meterInfo.MeterID = DecodeString(stream);
             ReadCode(stream, 1, 0, "END_ELEMENT MeterID");
 
-            int code = ReadBits(stream, 4);
+            int open = 0, width = 3;
+            int code = ReadBits(stream, width);
             if (code == 0)
             {
                 ReadCode(stream, 1, 0, "CHARACTERS MeterReading");
                 meterInfo.MeterReading = (ulong)ReadUnsignedInteger(stream);
                 ReadCode(stream, 1, 0, "END_ELEMENT MeterReading");
-                code = ReadBits(stream, 4);
+                open = 1; width = 3;
+                code = ReadBits(stream, width);
             }
-            if (code == 1)
+            if (code == 1 - open)
             {
                 meterInfo.SigMeterReading = (sbyte)DecodeSignedInteger(stream);
                 ReadCode(stream, 1, 0, "END_ELEMENT SigMeterReading");
-                code = ReadBits(stream, 4);
+                open = 2; width = 2;
+                code = ReadBits(stream, width);
             }
-            if (code == 2)
+            if (code == 2 - open)
             {
                 meterInfo.MeterStatus = DecodeString(stream);
                 ReadCode(stream, 1, 0, "END_ELEMENT MeterStatus");
-                code = ReadBits(stream, 4);
+                open = 3; width = 2;
+                code = ReadBits(stream, width);
             }
-            if (code == 3)
+            if (code == 3 - open)
             {
                 ReadCode(stream, 1, 0, "CHARACTERS TMeter");
                 meterInfo.TMeter = DecodeSignedInteger(stream);
                 ReadCode(stream, 1, 0, "END_ELEMENT TMeter");
-                code = ReadBits(stream, 4);
+                open = 4; width = 1;
+                code = ReadBits(stream, width);
             }
-            if (code != 4)
-                throw UnknownEvent("END_ELEMENT MeterInfo (4)", code);
+            if (code != 4 - open)
+                throw UnknownEvent($"END_ELEMENT MeterInfo ({4 - open})", code);
             return meterInfo;
         }
 
@@ -417,12 +431,12 @@ namespace V2GDecoderNet.EXI
         }
 
         /// <summary>
-        /// Twin of EncodeString: CHARACTERS, the UTF-8 byte length, then the bytes
+        /// Twin of EncodeString: CHARACTERS, the UTF-8 byte length plus 2, then the bytes
         /// </summary>
         private static string DecodeString(BitInputStreamExact stream)
         {
             ReadCode(stream, 1, 0, "CHARACTERS string");
-            return Encoding.UTF8.GetString(ReadBytes(stream, ReadUnsignedInteger(stream)));
+            return Encoding.UTF8.GetString(ReadBytes(stream, ReadUnsignedInteger(stream) - 2));
         }
 
         /// <summary>

@@ -553,8 +553,11 @@ namespace V2GDecoderNet.EXI
             // Check if we need the first optional element (voltage/current/power limits)
             bool needFirstOptional = (res.EVSEMaximumVoltageLimit_isUsed || res.EVSEMaximumCurrentLimit_isUsed || res.EVSEMaximumPowerLimit_isUsed);
             
-            // The limits are written in the fixed order voltage, current, power. Each one has its
-            // own 3-bit event code.
+            // The limits are written in the fixed order voltage, current, power, then EVSEID. The
+            // grammar shrinks after each one: the event code counts from the first element still
+            // open, in 3 bits while all four are, 2 bits while three or two are, 1 bit for EVSEID
+            // alone.
+            int open = 0, width = 3;
             if (needFirstOptional)
             {
                 // First optional element encoding (VoltageLimit, CurrentLimit, PowerLimit structure)
@@ -562,27 +565,30 @@ namespace V2GDecoderNet.EXI
                 // Write voltage limit if used (event 0)
                 if (res.EVSEMaximumVoltageLimit_isUsed)
                 {
-                    stream.WriteNBitUnsignedInteger(3, 0);  // Event 0: voltage limit
+                    stream.WriteNBitUnsignedInteger(width, 0);  // Event 0: voltage limit
                     EncodePhysicalValueType(stream, res.EVSEMaximumVoltageLimit);
+                    open = 1; width = 2;
                 }
                 
-                // Write current limit if used (event 1)
+                // Write current limit if used
                 if (res.EVSEMaximumCurrentLimit_isUsed)
                 {
-                    stream.WriteNBitUnsignedInteger(3, 1);  // Event 1: current limit
+                    stream.WriteNBitUnsignedInteger(width, 1 - open);  // current limit
                     EncodePhysicalValueType(stream, res.EVSEMaximumCurrentLimit);
+                    open = 2; width = 2;
                 }
                 
-                // Write power limit if used (event 2)
+                // Write power limit if used
                 if (res.EVSEMaximumPowerLimit_isUsed)
                 {
-                    stream.WriteNBitUnsignedInteger(3, 2);  // Event 2: power limit
+                    stream.WriteNBitUnsignedInteger(width, 2 - open);  // power limit
                     EncodePhysicalValueType(stream, res.EVSEMaximumPowerLimit);
+                    open = 3; width = 1;
                 }
             }
             
             // Second optional element: EVSEID 
-            stream.WriteNBitUnsignedInteger(3, 3);  // Event 3 for EVSEID
+            stream.WriteNBitUnsignedInteger(width, 3 - open);  // EVSEID
             // EVSEID encoding: string table event + length + content
             EncodeString(stream, res.EVSEID);
             
@@ -597,18 +603,19 @@ namespace V2GDecoderNet.EXI
             }
             
             // ReceiptRequired element: "START_ELEMENT ReceiptRequired" followed by boolean value
+            // After MeterInfo only ReceiptRequired (0) and the end (1) are left.
             if (res.ReceiptRequired_isUsed)
             {
-                stream.WriteNBitUnsignedInteger(2, 1);   // ReceiptRequired event (01) - START_ELEMENT
+                stream.WriteNBitUnsignedInteger(2, res.MeterInfo_isUsed ? 0 : 1);   // ReceiptRequired - START_ELEMENT
                 stream.WriteNBitUnsignedInteger(1, 0);   // Boolean content
                 stream.WriteNBitUnsignedInteger(1, res.ReceiptRequired ? 1 : 0);   // Boolean value
                 stream.WriteNBitUnsignedInteger(1, 0);   // Boolean terminator
             }
             else
             {
-                // When ReceiptRequired is absent, code 2 ends the optional list in place of that
-                // element.
-                stream.WriteNBitUnsignedInteger(2, 2);  // Terminator
+                // When ReceiptRequired is absent, the next code ends the optional list in place of
+                // that element.
+                stream.WriteNBitUnsignedInteger(2, res.MeterInfo_isUsed ? 1 : 2);  // Terminator
             }
         }
         
@@ -671,16 +678,17 @@ namespace V2GDecoderNet.EXI
         {
             if (string.IsNullOrEmpty(str))
             {
-                // Empty string: event (1) + length 0
+                // Empty string: event (1) + length 0, plus 2 as for every literal
                 stream.WriteNBitUnsignedInteger(1, 0);  // String table event
-                stream.WriteUnsignedInteger(0);        // Length 0
+                stream.WriteUnsignedInteger(2);        // Length 0 + 2
             }
             else
             {
                 // The length counts UTF-8 bytes, not characters. For example, "é" has length 2.
+                // It is written plus 2, since 0 and 1 stand for string table hits.
                 byte[] strBytes = System.Text.Encoding.UTF8.GetBytes(str);
                 stream.WriteNBitUnsignedInteger(1, 0);  // String table event
-                stream.WriteUnsignedInteger((uint)strBytes.Length);
+                stream.WriteUnsignedInteger((uint)strBytes.Length + 2);
                 WriteBytes(stream, strBytes);
             }
         }
@@ -699,42 +707,51 @@ namespace V2GDecoderNet.EXI
             // Optional fields - encode in order according to EXI schema
             stream.WriteNBitUnsignedInteger(1, 0);  // Transition to optional fields
             
+            // The grammar shrinks after each field: the event code counts from the first field
+            // still open, in 3 bits while five or four choices are left (the end among them), 2
+            // bits while three or two are, 1 bit for the end alone.
+            int open = 0, width = 3;
+            
             // MeterReading + terminator
             if (meterInfo.MeterReading != 0)
             {
-                stream.WriteNBitUnsignedInteger(4, 0);   // MeterReading start event
+                stream.WriteNBitUnsignedInteger(width, 0);   // MeterReading start event
                 stream.WriteNBitUnsignedInteger(1, 0);   // Specific bit pattern
                 stream.WriteUnsignedInteger((uint)meterInfo.MeterReading);
                 stream.WriteNBitUnsignedInteger(1, 0);   // Terminator
+                open = 1; width = 3;
             }
             
             // SigMeterReading + terminator 
             if (meterInfo.SigMeterReading != 0)
             {
-                stream.WriteNBitUnsignedInteger(4, 1);   // SigMeterReading event
+                stream.WriteNBitUnsignedInteger(width, 1 - open);   // SigMeterReading event
                 EncodeInteger8(stream, meterInfo.SigMeterReading);
                 stream.WriteNBitUnsignedInteger(1, 0);   // Terminator
+                open = 2; width = 2;
             }
             
             // MeterStatus (optional)
             if (!String.IsNullOrEmpty(meterInfo.MeterStatus))
             {
-                stream.WriteNBitUnsignedInteger(4, 2);  // MeterStatus event
+                stream.WriteNBitUnsignedInteger(width, 2 - open);  // MeterStatus event
                 EncodeString(stream, meterInfo.MeterStatus);
                 stream.WriteNBitUnsignedInteger(1, 0);   // Terminator after present field
+                open = 3; width = 2;
             }
             
             // TMeter (optional timestamp)
             if (meterInfo.TMeter != 0)
             {
-                stream.WriteNBitUnsignedInteger(4, 3);  // TMeter event
+                stream.WriteNBitUnsignedInteger(width, 3 - open);  // TMeter event
                 stream.WriteNBitUnsignedInteger(1, 0);
                 EncodeInteger64(stream, meterInfo.TMeter);
                 stream.WriteNBitUnsignedInteger(1, 0);   // Terminator after present field
+                open = 4; width = 1;
             }
             
             // Termination of MeterInfoType
-            stream.WriteNBitUnsignedInteger(4, 4);  // End of MeterInfoType
+            stream.WriteNBitUnsignedInteger(width, 4 - open);  // End of MeterInfoType
         }
         
         /// <summary>
