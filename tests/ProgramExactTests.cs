@@ -5,11 +5,11 @@ using Xunit;
 namespace V2GDecoderNet.Tests
 {
     /// <summary>
-    /// ProgramExact's commands, started from 001_V2GDecoderNet/Exact as the README says
+    /// ProgramExact's commands, started from V2GDecoderNet/Exact as the README says
     /// </summary>
     public class ProgramExactTests
     {
-        static readonly string WorkingDirectory = Path.Combine(Programs.Root, "001_V2GDecoderNet", "Exact");
+        static readonly string WorkingDirectory = Path.Combine(Programs.Root, "V2GDecoderNet", "Exact");
 
         static string Run(params string[] args) => Programs.RunText(Programs.Exact, WorkingDirectory, args);
 

@@ -13,9 +13,9 @@ namespace V2GDecoderNet.Tests
         public static readonly string Root = FindRoot();
         static readonly string Configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
 
-        public static string Main => Path.Combine(Root, "001_V2GDecoderNet", "bin", Configuration, "net10.0", "V2GDecoderNet.dll");
-        public static string Exact => Path.Combine(Root, "001_V2GDecoderNet", "Exact", "bin", Configuration, "net10.0", "V2GDecoderNetExact.dll");
-        public static string Fx => Path.Combine(Root, "002_V2GDecoderNetFx", "bin", Configuration, "net48", "V2GDecoderNetFx.exe");
+        public static string Main => Path.Combine(Root, "V2GDecoderNet", "bin", Configuration, "net10.0", "V2GDecoderNet.dll");
+        public static string Exact => Path.Combine(Root, "V2GDecoderNet", "Exact", "bin", Configuration, "net10.0", "V2GDecoderNetExact.dll");
+        public static string Fx => Path.Combine(Root, "V2GDecoderNetFx", "bin", Configuration, "net48", "V2GDecoderNetFx.exe");
 
         public static string Sample(int number) => Path.Combine(Root, $"test{number}.exi");
 
