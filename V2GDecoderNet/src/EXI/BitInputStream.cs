@@ -161,7 +161,7 @@ namespace V2GDecoderNet.EXI
         /// <summary>
         /// Align to next byte boundary (skip remaining bits)
         /// </summary>
-        public void AlignToByteBank()
+        public void AlignToByteBoundary()
         {
             if (_bitPosition != 0)
             {

@@ -166,7 +166,7 @@ namespace V2GDecoderNet.EXI
         /// <summary>
         /// Align to next byte boundary (pad with zeros)
         /// </summary>
-        public void AlignToByteBank()
+        public void AlignToByteBoundary()
         {
             if (_bitPosition != 0)
             {

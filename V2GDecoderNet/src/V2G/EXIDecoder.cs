@@ -106,7 +106,7 @@ public class EXIDecoder
             header.PreservePrefixes = inputStream.ReadBit() == 1;
             // Alignment happens only in the options branch; with no options the content starts
             // right after the 5 header bits, not at a byte boundary.
-            inputStream.AlignToByteBank();
+            inputStream.AlignToByteBoundary();
         }
         
         return header;

@@ -85,7 +85,7 @@ public class EXIEncoder
         outputStream.WriteBit(0);
         
         // Align to byte boundary for document content
-        outputStream.AlignToByteBank();
+        outputStream.AlignToByteBoundary();
     }
     
     /// <summary>
