@@ -228,7 +228,7 @@ namespace V2GDecoderNet
             }
 
             // Check for V2G Transfer Protocol
-            if (buffer.Length >= 8 && buffer[0] == 0x01 && buffer[1] == 0xFE)
+            if (buffer.Length >= 8 && buffer[0] == V2G_PROTOCOL_VERSION && buffer[1] == V2G_INV_PROTOCOL_VERSION)
             {
                 Console.WriteLine("Protocol: V2G Transfer Protocol detected");
             }
@@ -254,7 +254,7 @@ namespace V2GDecoderNet
             }
 
             // Check for V2G Transfer Protocol header
-            if (inputData[0] == 0x01 && inputData[1] == 0xFE)
+            if (inputData[0] == V2G_PROTOCOL_VERSION && inputData[1] == V2G_INV_PROTOCOL_VERSION)
             {
                 // Header layout: version byte, inverted version byte, 2-byte big-endian payload
                 // type, 4-byte big-endian payload length, then the body from offset 8.

@@ -377,12 +377,12 @@ namespace V2GDecoderNet
             {
                 // 0x01 0xFE is the protocol version followed by its bitwise inverse, which opens a
                 // V2GTP header.
-                if (inputData[i] == 0x01 && inputData[i + 1] == 0xFE)
+                if (inputData[i] == V2GProtocol.V2G_PROTOCOL_VERSION && inputData[i + 1] == V2GProtocol.V2G_INV_PROTOCOL_VERSION)
                 {
                     ushort payload = (ushort)((inputData[i + 2] << 8) | inputData[i + 3]);
                     // Only the payload types 0x8001 and 0x8002 are accepted. The body starts 8
                     // bytes after the match, so with a match at 0 the body starts at byte 8.
-                    if (payload == 0x8001 || payload == 0x8002)
+                    if (payload == V2GProtocol.V2G_PAYLOAD_ISO_DIN_SAP || payload == V2GProtocol.V2G_PAYLOAD_ISO2)
                     {
                         // Any bytes before the header match are thrown away along with the header.
                         int headerLength = i + 8;
@@ -399,7 +399,7 @@ namespace V2GDecoderNet
                 ushort marker = (ushort)((inputData[i] << 8) | inputData[i + 1]);
                 // The fallback keeps everything from the first 0x8098 pair onward, including the
                 // marker bytes themselves.
-                if (marker == 0x8098)
+                if (marker == V2GProtocol.EXI_START_PATTERN)
                 {
                     byte[] exiBody = new byte[inputData.Length - i];
                     Array.Copy(inputData, i, exiBody, 0, exiBody.Length);

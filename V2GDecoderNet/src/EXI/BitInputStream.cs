@@ -65,7 +65,7 @@ namespace V2GDecoderNet.EXI
             {
                 int bit = ReadBit();
                 if (bit == -1)
-                    throw new EXIException(-10);
+                    throw new EXIException(EXIErrorCodes.EXI_ERROR_INPUT_STREAM_EOF);
 
                 result = (result << 1) | (uint)bit;
             }
@@ -126,7 +126,7 @@ namespace V2GDecoderNet.EXI
             }
             
             if (_position >= _size)
-                throw new EXIException(-10);
+                throw new EXIException(EXIErrorCodes.EXI_ERROR_INPUT_STREAM_EOF);
                 
             return _buffer[_position++];
         }
@@ -149,7 +149,7 @@ namespace V2GDecoderNet.EXI
             // A request that runs past the end throws before anything is copied, leaving the
             // position at the aligned offset.
             if (_position + count > _size)
-                throw new EXIException(-10);
+                throw new EXIException(EXIErrorCodes.EXI_ERROR_INPUT_STREAM_EOF);
                 
             byte[] result = new byte[count];
             Array.Copy(_buffer, _position, result, 0, count);

@@ -17,7 +17,7 @@ namespace V2GDecoderNet.EXI
         /// The capacity is only the starting size; EnsureCapacity grows the buffer as writes need
         /// it.
         /// </summary>
-        public BitOutputStream(int capacity = 4096)
+        public BitOutputStream(int capacity = EXIConstants.BUFFER_SIZE)
         {
             _capacity = capacity;
             _buffer = new byte[capacity];

@@ -9,7 +9,7 @@ namespace V2GDecoderNet.EXI
     {
         private readonly BitstreamExact _stream;
 
-        public BitOutputStreamExact(int capacity = 4096)
+        public BitOutputStreamExact(int capacity = EXIConstantsExact.BUFFER_SIZE)
         {
             _stream = new BitstreamExact(capacity);
         }

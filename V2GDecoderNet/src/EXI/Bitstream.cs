@@ -13,7 +13,7 @@ namespace V2GDecoderNet.EXI
         public int BitPosition { get; set; }   // int bitPosition
         public int Size { get; set; }          // size_t size
         
-        public Bitstream(int size = 4096)
+        public Bitstream(int size = EXIConstants.BUFFER_SIZE)
         {
             Buffer = new byte[size];
             Size = size;

@@ -18,29 +18,29 @@ namespace V2GDecoderNet.EXI
             try
             {
                 if (data == null)
-                    return -103;
+                    return EXIErrorCodes.EXI_ERROR_OUT_OF_BYTE_BUFFER;
                     
                 if (string.IsNullOrEmpty(filename))
-                    return -13;
+                    return EXIErrorCodes.EXI_ERROR_OUTPUT_FILE;
                     
                 File.WriteAllBytes(filename, data);
                 return 0;
             }
             catch (UnauthorizedAccessException)
             {
-                return -13;
+                return EXIErrorCodes.EXI_ERROR_OUTPUT_FILE;
             }
             catch (DirectoryNotFoundException)
             {
-                return -13;
+                return EXIErrorCodes.EXI_ERROR_OUTPUT_FILE;
             }
             catch (IOException)
             {
-                return -13;
+                return EXIErrorCodes.EXI_ERROR_OUTPUT_FILE;
             }
             catch
             {
-                return -13;
+                return EXIErrorCodes.EXI_ERROR_OUTPUT_FILE;
             }
         }
 
@@ -59,10 +59,10 @@ namespace V2GDecoderNet.EXI
                 // Every failure, whether a bad name, a missing file or an access or I/O error,
                 // maps to -12.
                 if (string.IsNullOrEmpty(filename))
-                    return -12;
+                    return EXIErrorCodes.EXI_ERROR_INPUT_FILE_HANDLE;
                     
                 if (!File.Exists(filename))
-                    return -12;
+                    return EXIErrorCodes.EXI_ERROR_INPUT_FILE_HANDLE;
                     
                 // Read all bytes dynamically (matching C's realloc logic)
                 data = File.ReadAllBytes(filename);
@@ -72,23 +72,23 @@ namespace V2GDecoderNet.EXI
             }
             catch (UnauthorizedAccessException)
             {
-                return -12;
+                return EXIErrorCodes.EXI_ERROR_INPUT_FILE_HANDLE;
             }
             catch (DirectoryNotFoundException)
             {
-                return -12;
+                return EXIErrorCodes.EXI_ERROR_INPUT_FILE_HANDLE;
             }
             catch (FileNotFoundException)
             {
-                return -12;
+                return EXIErrorCodes.EXI_ERROR_INPUT_FILE_HANDLE;
             }
             catch (IOException)
             {
-                return -12;
+                return EXIErrorCodes.EXI_ERROR_INPUT_FILE_HANDLE;
             }
             catch
             {
-                return -12;
+                return EXIErrorCodes.EXI_ERROR_INPUT_FILE_HANDLE;
             }
         }
 
@@ -103,10 +103,10 @@ namespace V2GDecoderNet.EXI
             try
             {
                 if (string.IsNullOrEmpty(filename))
-                    return -12;
+                    return EXIErrorCodes.EXI_ERROR_INPUT_FILE_HANDLE;
                     
                 if (!File.Exists(filename))
-                    return -12;
+                    return EXIErrorCodes.EXI_ERROR_INPUT_FILE_HANDLE;
                 
                 // Check file size first (matching C logic)
                 using var fileStream = new FileStream(filename, FileMode.Open, FileAccess.Read);
@@ -117,7 +117,7 @@ namespace V2GDecoderNet.EXI
                 // -103 means too big, and it is kept apart from -12 so callers can tell the two
                 // cases apart.
                 if (fileSize > maxSize)
-                    return -103; // File too big
+                    return EXIErrorCodes.EXI_ERROR_OUT_OF_BYTE_BUFFER; // File too big
                 
                 // Read file
                 data = new byte[fileSize];
@@ -129,23 +129,23 @@ namespace V2GDecoderNet.EXI
             }
             catch (UnauthorizedAccessException)
             {
-                return -12;
+                return EXIErrorCodes.EXI_ERROR_INPUT_FILE_HANDLE;
             }
             catch (DirectoryNotFoundException)
             {
-                return -12;
+                return EXIErrorCodes.EXI_ERROR_INPUT_FILE_HANDLE;
             }
             catch (FileNotFoundException)
             {
-                return -12;
+                return EXIErrorCodes.EXI_ERROR_INPUT_FILE_HANDLE;
             }
             catch (IOException)
             {
-                return -12;
+                return EXIErrorCodes.EXI_ERROR_INPUT_FILE_HANDLE;
             }
             catch
             {
-                return -12;
+                return EXIErrorCodes.EXI_ERROR_INPUT_FILE_HANDLE;
             }
         }
 

@@ -20,7 +20,7 @@ namespace V2GDecoderNet.EXI
             var stream = new BitInputStreamExact(exiData);
 
             int result = EXIHeaderDecoderExact.DecodeHeader(stream, new EXIHeaderExact());
-            if (result != 0)
+            if (result != EXIErrorCodesExact.EXI_OK)
                 throw new EXIExceptionExact(result, EXIExceptionExact.GetErrorMessage(result));
 
             ReadCode(stream, 7, 76, "START_ELEMENT V2G_Message");

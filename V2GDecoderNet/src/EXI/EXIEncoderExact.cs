@@ -21,10 +21,10 @@ namespace V2GDecoderNet.EXI
             {
                 // The buffer holds 4096 bytes, and a message that needs more fails inside the
                 // stream and reaches the catch below.
-                var stream = new BitOutputStreamExact(4096);
+                var stream = new BitOutputStreamExact(EXIConstantsExact.BUFFER_SIZE);
                 
                 // Write EXI header exactly like C implementation
-                stream.WriteNBitUnsignedInteger(8, 128);  // 0x80
+                stream.WriteNBitUnsignedInteger(8, EXIConstantsExact.EXI_HEADER_SIMPLE);
                 // The header takes 15 bits in all (8 + 7), so the body starts partway through
                 // a byte and not on a byte boundary.
                 stream.WriteNBitUnsignedInteger(7, 76);   // 0x4C

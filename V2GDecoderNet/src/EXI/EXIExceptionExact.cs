@@ -38,15 +38,15 @@ namespace V2GDecoderNet.EXI
             // These codes match the negative return values of the header decoder and encoder.
             return errorCode switch
             {
-                0 => "No error",
-                -1 => "Unexpected end of stream",
-                -2 => "EXI header cookie not supported",
-                -3 => "EXI header options not supported", 
-                -4 => "Unknown EXI event",
-                -5 => "Output buffer overflow",
-                -6 => "Index out of bounds",
-                -7 => "String values not supported",
-                -8 => "Feature not implemented",
+                EXIErrorCodesExact.EXI_OK => "No error",
+                EXIErrorCodesExact.EXI_ERROR_UNEXPECTED_END_OF_STREAM => "Unexpected end of stream",
+                EXIErrorCodesExact.EXI_UNSUPPORTED_HEADER_COOKIE => "EXI header cookie not supported",
+                EXIErrorCodesExact.EXI_UNSUPPORTED_HEADER_OPTIONS => "EXI header options not supported", 
+                EXIErrorCodesExact.EXI_ERROR_UNKNOWN_EVENT => "Unknown EXI event",
+                EXIErrorCodesExact.EXI_ERROR_OUT_OF_BYTE_BUFFER => "Output buffer overflow",
+                EXIErrorCodesExact.EXI_ERROR_OUT_OF_BOUNDS => "Index out of bounds",
+                EXIErrorCodesExact.EXI_ERROR_STRINGVALUES_NOT_SUPPORTED => "String values not supported",
+                EXIErrorCodesExact.EXI_ERROR_NOT_IMPLEMENTED_YET => "Feature not implemented",
                 _ => $"Unknown error code: {errorCode}"
             };
         }

@@ -27,21 +27,21 @@ namespace V2GDecoderNet.EXI
             // A negative result from ReadBits means the stream ran out of data before 8 bits could
             // be read.
             if (result < 0)
-                return -1; // Unexpected end of stream
+                return EXIErrorCodesExact.EXI_ERROR_UNEXPECTED_END_OF_STREAM;
             
             byte headerByte = (byte)result;
             
             // Check for cookie "$\0"
             if (headerByte == 0x24) // '$'
             {
-                return -2; // Cookie not supported
+                return EXIErrorCodesExact.EXI_UNSUPPORTED_HEADER_COOKIE;
             }
             
             // Check format version and options
             // Bit 5 indicates that options follow
             if ((headerByte & 0x20) != 0)
             {
-                return -3; // Options not supported
+                return EXIErrorCodesExact.EXI_UNSUPPORTED_HEADER_OPTIONS;
             }
             
             // Extract format version (bits 1-4)
@@ -86,7 +86,7 @@ namespace V2GDecoderNet.EXI
             // For our V2G implementation, we don't use cookies
             header.HasCookie = false;
             
-            return 0; // OK
+            return EXIErrorCodesExact.EXI_OK;
         }
     }
 }

@@ -23,12 +23,12 @@ namespace V2GDecoderNet.EXI
             try
             {
                 // Write simple EXI header: 0x80 (no cookie, no options)
-                stream.WriteBits(8, 0x80);
-                return 0; // OK
+                stream.WriteBits(8, EXIConstantsExact.EXI_HEADER_SIMPLE);
+                return EXIErrorCodesExact.EXI_OK;
             }
             catch
             {
-                return -5; // Output buffer overflow
+                return EXIErrorCodesExact.EXI_ERROR_OUT_OF_BYTE_BUFFER;
             }
         }
     }

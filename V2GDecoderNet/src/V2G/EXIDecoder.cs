@@ -48,7 +48,7 @@ public class EXIDecoder
         }
         catch (Exception ex)
         {
-            throw new EXIException(-109, "Error during EXI decoding", ex);
+            throw new EXIException(EXIErrorCodes.EXI_ERROR_UNKOWN_EVENT, "Error during EXI decoding", ex);
         }
     }
     
@@ -185,7 +185,7 @@ public class EXIDecoder
                         break;
                 }
             }
-            catch (EXIException ex) when (ex.ErrorCode == -10)
+            catch (EXIException ex) when (ex.ErrorCode == EXIErrorCodes.EXI_ERROR_INPUT_STREAM_EOF)
             {
                 // Code -10 ends the decode quietly and keeps the partial output; any other
                 // EXIException goes up to DecodeToXml.

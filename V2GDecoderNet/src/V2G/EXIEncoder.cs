@@ -46,7 +46,7 @@ public class EXIEncoder
             throw new ArgumentNullException(nameof(xmlDoc));
             
         // 4096 is only the starting buffer size handed to the stream.
-        var outputStream = new BitOutputStream(4096);
+        var outputStream = new BitOutputStream(EXIConstants.BUFFER_SIZE);
         
         try
         {
@@ -66,7 +66,7 @@ public class EXIEncoder
         }
         catch (Exception ex)
         {
-            throw new EXIException(-109, "Error during EXI encoding", ex);
+            throw new EXIException(EXIErrorCodes.EXI_ERROR_UNKOWN_EVENT, "Error during EXI encoding", ex);
         }
     }
     

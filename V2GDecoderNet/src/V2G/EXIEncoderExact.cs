@@ -15,14 +15,14 @@ namespace V2GDecoderNet.V2G
             if (message == null)
                 throw new ArgumentNullException(nameof(message));
 
-            var outputStream = new BitOutputStreamExact(4096);
+            var outputStream = new BitOutputStreamExact(EXIConstantsExact.BUFFER_SIZE);
             
             try
             {
                 // Encode EXI header first
                 var header = new EXIHeaderExact();
                 int ret = EXIHeaderEncoderExact.EncodeHeader(outputStream, header);
-                if (ret != 0)
+                if (ret != EXIErrorCodesExact.EXI_OK)
                     throw new EXIExceptionExact(ret, "Failed to encode EXI header");
 
                 // Encode V2G main grammar - simplified approach for now
@@ -35,7 +35,7 @@ namespace V2GDecoderNet.V2G
             }
             catch (Exception ex) when (!(ex is EXIExceptionExact))
             {
-                throw new EXIExceptionExact(-8, "Encoding failed", ex);
+                throw new EXIExceptionExact(EXIErrorCodesExact.EXI_ERROR_NOT_IMPLEMENTED_YET, "Encoding failed", ex);
             }
         }
         
