@@ -64,16 +64,15 @@ namespace V2GDecoderNet
             try
             {
                 var xmlDoc = XDocument.Parse(xmlOutput);
-                // These names are one step off from the prefixes in the generated XML, but only
-                // the URIs matter when looking up elements.
-                var ns2 = XNamespace.Get("urn:iso:15118:2:2013:MsgDef");
-                var ns3 = XNamespace.Get("urn:iso:15118:2:2013:MsgHeader");
-                var ns4 = XNamespace.Get("urn:iso:15118:2:2013:MsgBody");
-                var ns5 = XNamespace.Get("urn:iso:15118:2:2013:MsgDataTypes");
+                // Elements are looked up by namespace URI, whatever prefix the XML gives them.
+                var msgDef = XNamespace.Get("urn:iso:15118:2:2013:MsgDef");
+                var msgHeader = XNamespace.Get("urn:iso:15118:2:2013:MsgHeader");
+                var msgBody = XNamespace.Get("urn:iso:15118:2:2013:MsgBody");
+                var msgDataTypes = XNamespace.Get("urn:iso:15118:2:2013:MsgDataTypes");
 
                 var root = xmlDoc.Root;
-                var header = root.Element(ns2 + "Header");
-                var body = root.Element(ns2 + "Body");
+                var header = root.Element(msgDef + "Header");
+                var body = root.Element(msgDef + "Body");
 
                 analysis.AppendLine("V2G_Message_isUsed: true");
                 analysis.AppendLine();
@@ -82,7 +81,7 @@ namespace V2GDecoderNet
                 analysis.AppendLine("--- Header ---");
                 if (header != null)
                 {
-                    var sessionId = header.Element(ns3 + "SessionID")?.Value;
+                    var sessionId = header.Element(msgHeader + "SessionID")?.Value;
                     if (!string.IsNullOrEmpty(sessionId))
                     {
                         var sessionText = FormatSessionId(sessionId);
@@ -96,7 +95,7 @@ namespace V2GDecoderNet
                 if (body != null)
                 {
                     // Check for CurrentDemandReq
-                    var currentDemandReq = body.Element(ns4 + "CurrentDemandReq");
+                    var currentDemandReq = body.Element(msgBody + "CurrentDemandReq");
                     // Only CurrentDemandReq has a detailed section. Other bodies leave this part
                     // empty.
                     if (currentDemandReq != null)
@@ -105,7 +104,7 @@ namespace V2GDecoderNet
                         analysis.AppendLine();
 
                         // Parse CurrentDemandReq details
-                        analysis.Append(ParseCurrentDemandReqAnalysis(currentDemandReq, ns4, ns5));
+                        analysis.Append(ParseCurrentDemandReqAnalysis(currentDemandReq, msgBody, msgDataTypes));
                     }
                 }
 
@@ -153,18 +152,18 @@ namespace V2GDecoderNet
             return $"{sessionId} ({text})";
         }
 
-        private static string ParseCurrentDemandReqAnalysis(XElement currentDemandReq, XNamespace ns4, XNamespace ns5)
+        private static string ParseCurrentDemandReqAnalysis(XElement currentDemandReq, XNamespace msgBody, XNamespace msgDataTypes)
         {
             var analysis = new StringBuilder();
 
             // DC_EVStatus
-            var dcEvStatus = currentDemandReq.Element(ns4 + "DC_EVStatus");
+            var dcEvStatus = currentDemandReq.Element(msgBody + "DC_EVStatus");
             if (dcEvStatus != null)
             {
                 analysis.AppendLine("DC_EVStatus:");
-                var evReady = dcEvStatus.Element(ns5 + "EVReady")?.Value;
-                var evErrorCode = dcEvStatus.Element(ns5 + "EVErrorCode")?.Value;
-                var evResSOC = dcEvStatus.Element(ns5 + "EVRESSSOC")?.Value;
+                var evReady = dcEvStatus.Element(msgDataTypes + "EVReady")?.Value;
+                var evErrorCode = dcEvStatus.Element(msgDataTypes + "EVErrorCode")?.Value;
+                var evResSOC = dcEvStatus.Element(msgDataTypes + "EVRESSSOC")?.Value;
 
                 // Absent fields print as "false" or "0", so the report cannot tell a missing value
                 // from a real false or zero.
@@ -175,39 +174,39 @@ namespace V2GDecoderNet
             }
 
             // EVTargetCurrent, EVTargetVoltage, etc.
-            analysis.Append(ParsePhysicalValue(currentDemandReq, ns4, ns5, "EVTargetCurrent"));
-            analysis.Append(ParsePhysicalValue(currentDemandReq, ns4, ns5, "EVTargetVoltage"));
-            analysis.Append(ParsePhysicalValue(currentDemandReq, ns4, ns5, "EVMaximumVoltageLimit"));
-            analysis.Append(ParsePhysicalValue(currentDemandReq, ns4, ns5, "EVMaximumCurrentLimit"));
-            analysis.Append(ParsePhysicalValue(currentDemandReq, ns4, ns5, "EVMaximumPowerLimit"));
+            analysis.Append(ParsePhysicalValue(currentDemandReq, msgBody, msgDataTypes, "EVTargetCurrent"));
+            analysis.Append(ParsePhysicalValue(currentDemandReq, msgBody, msgDataTypes, "EVTargetVoltage"));
+            analysis.Append(ParsePhysicalValue(currentDemandReq, msgBody, msgDataTypes, "EVMaximumVoltageLimit"));
+            analysis.Append(ParsePhysicalValue(currentDemandReq, msgBody, msgDataTypes, "EVMaximumCurrentLimit"));
+            analysis.Append(ParsePhysicalValue(currentDemandReq, msgBody, msgDataTypes, "EVMaximumPowerLimit"));
 
             // Boolean fields
-            var bulkChargingComplete = currentDemandReq.Element(ns4 + "BulkChargingComplete")?.Value;
-            var chargingComplete = currentDemandReq.Element(ns4 + "ChargingComplete")?.Value;
+            var bulkChargingComplete = currentDemandReq.Element(msgBody + "BulkChargingComplete")?.Value;
+            var chargingComplete = currentDemandReq.Element(msgBody + "ChargingComplete")?.Value;
 
             analysis.AppendLine($"BulkChargingComplete: {bulkChargingComplete?.ToLower() ?? "false"}");
             analysis.AppendLine($"ChargingComplete: {chargingComplete?.ToLower() ?? "false"}");
             analysis.AppendLine();
 
             // Time fields
-            analysis.Append(ParsePhysicalValue(currentDemandReq, ns4, ns5, "RemainingTimeToFullSoC"));
-            analysis.Append(ParsePhysicalValue(currentDemandReq, ns4, ns5, "RemainingTimeToBulkSoC"));
+            analysis.Append(ParsePhysicalValue(currentDemandReq, msgBody, msgDataTypes, "RemainingTimeToFullSoC"));
+            analysis.Append(ParsePhysicalValue(currentDemandReq, msgBody, msgDataTypes, "RemainingTimeToBulkSoC"));
 
             return analysis.ToString();
         }
 
-        private static string ParsePhysicalValue(XElement parent, XNamespace ns4, XNamespace ns5, string elementName)
+        private static string ParsePhysicalValue(XElement parent, XNamespace msgBody, XNamespace msgDataTypes, string elementName)
         {
-            var element = parent.Element(ns4 + elementName);
+            var element = parent.Element(msgBody + elementName);
             // An empty string drops absent elements from the report entirely, unlike the defaulted
             // scalar fields.
             if (element == null) return "";
 
             // Values are echoed as raw text. The power of ten in Multiplier is not applied, so
             // Multiplier -1 with Value 4000 prints as-is rather than as 400.
-            var multiplier = element.Element(ns5 + "Multiplier")?.Value ?? "0";
-            var unit = element.Element(ns5 + "Unit")?.Value ?? "0";
-            var value = element.Element(ns5 + "Value")?.Value ?? "0";
+            var multiplier = element.Element(msgDataTypes + "Multiplier")?.Value ?? "0";
+            var unit = element.Element(msgDataTypes + "Unit")?.Value ?? "0";
+            var value = element.Element(msgDataTypes + "Value")?.Value ?? "0";
 
             return $"{elementName}:\n  Multiplier: {multiplier}\n  Unit: {unit}\n  Value: {value}\n\n";
         }
@@ -220,19 +219,19 @@ namespace V2GDecoderNet
             try
             {
                 var xmlDoc = XDocument.Parse(xmlOutput);
-                var ns2 = XNamespace.Get("urn:iso:15118:2:2013:MsgDef");
-                var ns3 = XNamespace.Get("urn:iso:15118:2:2013:MsgHeader");
-                var ns4 = XNamespace.Get("urn:iso:15118:2:2013:MsgBody");
-                var ns5 = XNamespace.Get("urn:iso:15118:2:2013:MsgDataTypes");
+                var msgDef = XNamespace.Get("urn:iso:15118:2:2013:MsgDef");
+                var msgHeader = XNamespace.Get("urn:iso:15118:2:2013:MsgHeader");
+                var msgBody = XNamespace.Get("urn:iso:15118:2:2013:MsgBody");
+                var msgDataTypes = XNamespace.Get("urn:iso:15118:2:2013:MsgDataTypes");
 
                 var root = xmlDoc.Root;
                 debug.AppendLine("V2G_Message_isUsed: true");
 
                 // Debug header
-                var header = root.Element(ns2 + "Header");
+                var header = root.Element(msgDef + "Header");
                 if (header != null)
                 {
-                    var sessionId = header.Element(ns3 + "SessionID")?.Value;
+                    var sessionId = header.Element(msgHeader + "SessionID")?.Value;
                     if (!string.IsNullOrEmpty(sessionId))
                     {
                         // Two hex characters per byte, so a 16-character ID reports length 8.
@@ -241,45 +240,45 @@ namespace V2GDecoderNet
                 }
 
                 // Debug body
-                var body = root.Element(ns2 + "Body");
+                var body = root.Element(msgDef + "Body");
                 // Null-conditional because Body may be absent. A missing Body skips the body debug
                 // lines.
-                var currentDemandReq = body?.Element(ns4 + "CurrentDemandReq");
+                var currentDemandReq = body?.Element(msgBody + "CurrentDemandReq");
                 if (currentDemandReq != null)
                 {
                     debug.AppendLine("CurrentDemandReq_isUsed: true");
 
                     // DC_EVStatus debug
-                    var dcEvStatus = currentDemandReq.Element(ns4 + "DC_EVStatus");
+                    var dcEvStatus = currentDemandReq.Element(msgBody + "DC_EVStatus");
                     if (dcEvStatus != null)
                     {
-                        debug.AppendLine($"EVReady: {dcEvStatus.Element(ns5 + "EVReady")?.Value?.ToLower() ?? "false"}");
-                        debug.AppendLine($"EVErrorCode: {dcEvStatus.Element(ns5 + "EVErrorCode")?.Value ?? "0"}");
-                        debug.AppendLine($"EVRESSSOC: {dcEvStatus.Element(ns5 + "EVRESSSOC")?.Value ?? "0"}");
+                        debug.AppendLine($"EVReady: {dcEvStatus.Element(msgDataTypes + "EVReady")?.Value?.ToLower() ?? "false"}");
+                        debug.AppendLine($"EVErrorCode: {dcEvStatus.Element(msgDataTypes + "EVErrorCode")?.Value ?? "0"}");
+                        debug.AppendLine($"EVRESSSOC: {dcEvStatus.Element(msgDataTypes + "EVRESSSOC")?.Value ?? "0"}");
                     }
 
                     // Physical values debug
-                    var evTargetCurrent = currentDemandReq.Element(ns4 + "EVTargetCurrent");
+                    var evTargetCurrent = currentDemandReq.Element(msgBody + "EVTargetCurrent");
                     if (evTargetCurrent != null)
                     {
-                        var multiplier = evTargetCurrent.Element(ns5 + "Multiplier")?.Value ?? "0";
-                        var unit = evTargetCurrent.Element(ns5 + "Unit")?.Value ?? "0";
-                        var value = evTargetCurrent.Element(ns5 + "Value")?.Value ?? "0";
+                        var multiplier = evTargetCurrent.Element(msgDataTypes + "Multiplier")?.Value ?? "0";
+                        var unit = evTargetCurrent.Element(msgDataTypes + "Unit")?.Value ?? "0";
+                        var value = evTargetCurrent.Element(msgDataTypes + "Value")?.Value ?? "0";
                         debug.AppendLine($"EVTargetCurrent: M={multiplier}, U={unit}, V={value}");
                     }
 
                     // Check for optional fields
-                    if (currentDemandReq.Element(ns4 + "EVMaximumVoltageLimit") != null)
+                    if (currentDemandReq.Element(msgBody + "EVMaximumVoltageLimit") != null)
                         debug.AppendLine("EVMaximumVoltageLimit_isUsed: true");
-                    if (currentDemandReq.Element(ns4 + "EVMaximumCurrentLimit") != null)
+                    if (currentDemandReq.Element(msgBody + "EVMaximumCurrentLimit") != null)
                         debug.AppendLine("EVMaximumCurrentLimit_isUsed: true");
-                    if (currentDemandReq.Element(ns4 + "EVMaximumPowerLimit") != null)
+                    if (currentDemandReq.Element(msgBody + "EVMaximumPowerLimit") != null)
                         debug.AppendLine("EVMaximumPowerLimit_isUsed: true");
-                    if (currentDemandReq.Element(ns4 + "BulkChargingComplete") != null)
+                    if (currentDemandReq.Element(msgBody + "BulkChargingComplete") != null)
                         debug.AppendLine("BulkChargingComplete_isUsed: true");
-                    if (currentDemandReq.Element(ns4 + "RemainingTimeToFullSoC") != null)
+                    if (currentDemandReq.Element(msgBody + "RemainingTimeToFullSoC") != null)
                         debug.AppendLine("RemainingTimeToFullSoC_isUsed: true");
-                    if (currentDemandReq.Element(ns4 + "RemainingTimeToBulkSoC") != null)
+                    if (currentDemandReq.Element(msgBody + "RemainingTimeToBulkSoC") != null)
                         debug.AppendLine("RemainingTimeToBulkSoC_isUsed: true");
                 }
 
@@ -294,8 +293,8 @@ namespace V2GDecoderNet
         }
 
         /// <summary>
-        /// Prefixes here are ns1 to ns4, while the readers bind ns2 to ns5 to the same URIs; LINQ
-        /// to XML matches by namespace URI, so the offset prefixes still resolve.
+        /// Prefixes here are ns1 to ns4; the readers look elements up by namespace URI, so any
+        /// prefix resolves.
         /// </summary>
         private static string GenerateIso1Xml(V2GMessageExact message)
         {
@@ -507,16 +506,16 @@ namespace V2GDecoderNet
                 // Parse the XML content
                 var xmlDoc = XDocument.Parse(xmlContent);
                 // Any prefix works in the input, since lookups go by the namespace URI alone.
-                var ns2 = XNamespace.Get("urn:iso:15118:2:2013:MsgDef");
-                var ns3 = XNamespace.Get("urn:iso:15118:2:2013:MsgHeader");
-                var ns4 = XNamespace.Get("urn:iso:15118:2:2013:MsgBody");
-                var ns5 = XNamespace.Get("urn:iso:15118:2:2013:MsgDataTypes");
+                var msgDef = XNamespace.Get("urn:iso:15118:2:2013:MsgDef");
+                var msgHeader = XNamespace.Get("urn:iso:15118:2:2013:MsgHeader");
+                var msgBody = XNamespace.Get("urn:iso:15118:2:2013:MsgBody");
+                var msgDataTypes = XNamespace.Get("urn:iso:15118:2:2013:MsgDataTypes");
 
                 var root = xmlDoc.Root;
                 // A document without a root, or with a root that has no Body, ends at the check
                 // below.
-                var header = root?.Element(ns2 + "Header");
-                var body = root?.Element(ns2 + "Body");
+                var header = root?.Element(msgDef + "Header");
+                var body = root?.Element(msgDef + "Body");
 
                 if (body == null)
                     throw new Exception("No Body element found in XML");
@@ -527,7 +526,7 @@ namespace V2GDecoderNet
                 // Parse header
                 if (header != null)
                 {
-                    var sessionIdElement = header.Element(ns3 + "SessionID");
+                    var sessionIdElement = header.Element(msgHeader + "SessionID");
                     if (sessionIdElement != null)
                     {
                         // Taken verbatim as text, with no hex validation at this point.
@@ -537,21 +536,21 @@ namespace V2GDecoderNet
 
                 // Parse body - CurrentDemandReq
                 exactMessage.Body = new BodyType();
-                var currentDemandReq = body.Element(ns4 + "CurrentDemandReq");
+                var currentDemandReq = body.Element(msgBody + "CurrentDemandReq");
                 // A request takes precedence. If both request and response are present, the
                 // response is ignored.
                 if (currentDemandReq != null)
                 {
-                    exactMessage.Body.CurrentDemandReq = ParseCurrentDemandReqXml(currentDemandReq, ns4, ns5);
+                    exactMessage.Body.CurrentDemandReq = ParseCurrentDemandReqXml(currentDemandReq, msgBody, msgDataTypes);
                     exactMessage.Body.CurrentDemandReq_isUsed = true;
                 }
                 else
                 {
                     // Check for CurrentDemandRes
-                    var currentDemandRes = body.Element(ns4 + "CurrentDemandRes");
+                    var currentDemandRes = body.Element(msgBody + "CurrentDemandRes");
                     if (currentDemandRes != null)
                     {
-                        exactMessage.Body.CurrentDemandRes = ParseCurrentDemandResXml(currentDemandRes, ns4, ns5);
+                        exactMessage.Body.CurrentDemandRes = ParseCurrentDemandResXml(currentDemandRes, msgBody, msgDataTypes);
                         exactMessage.Body.CurrentDemandRes_isUsed = true;
                     }
                     else
@@ -573,102 +572,102 @@ namespace V2GDecoderNet
         /// Optional elements set their _isUsed flag only when present. Missing required elements
         /// stay null and are passed on to the encoder unchecked.
         /// </summary>
-        private static CurrentDemandReqType ParseCurrentDemandReqXml(XElement reqElement, XNamespace ns4, XNamespace ns5)
+        private static CurrentDemandReqType ParseCurrentDemandReqXml(XElement reqElement, XNamespace msgBody, XNamespace msgDataTypes)
         {
             var req = new CurrentDemandReqType();
 
             // Parse DC_EVStatus
-            var dcEvStatus = reqElement.Element(ns4 + "DC_EVStatus");
+            var dcEvStatus = reqElement.Element(msgBody + "DC_EVStatus");
             if (dcEvStatus != null)
             {
                 req.DC_EVStatus = new DC_EVStatusType();
 
-                var evReady = dcEvStatus.Element(ns5 + "EVReady");
+                var evReady = dcEvStatus.Element(msgDataTypes + "EVReady");
                 // bool.Parse accepts "true" or "false" in any case, with surrounding whitespace
                 // allowed. "1" and "0" throw FormatException.
                 if (evReady != null) req.DC_EVStatus.EVReady = bool.Parse(evReady.Value);
 
-                var evErrorCode = dcEvStatus.Element(ns5 + "EVErrorCode");
+                var evErrorCode = dcEvStatus.Element(msgDataTypes + "EVErrorCode");
                 if (evErrorCode != null) req.DC_EVStatus.EVErrorCode = int.Parse(evErrorCode.Value);
 
-                var evResSOC = dcEvStatus.Element(ns5 + "EVRESSSOC");
+                var evResSOC = dcEvStatus.Element(msgDataTypes + "EVRESSSOC");
                 // EVRESSSOC must fit a byte (0 to 255), otherwise OverflowException.
                 if (evResSOC != null) req.DC_EVStatus.EVRESSSOC = byte.Parse(evResSOC.Value);
             }
 
             // Parse EVTargetCurrent (required)
-            var evTargetCurrent = reqElement.Element(ns4 + "EVTargetCurrent");
+            var evTargetCurrent = reqElement.Element(msgBody + "EVTargetCurrent");
             if (evTargetCurrent != null)
             {
-                req.EVTargetCurrent = ParsePhysicalValueXml(evTargetCurrent, ns5);
+                req.EVTargetCurrent = ParsePhysicalValueXml(evTargetCurrent, msgDataTypes);
             }
 
             // Parse optional fields
-            var evMaxVoltage = reqElement.Element(ns4 + "EVMaximumVoltageLimit");
+            var evMaxVoltage = reqElement.Element(msgBody + "EVMaximumVoltageLimit");
             if (evMaxVoltage != null)
             {
-                req.EVMaximumVoltageLimit = ParsePhysicalValueXml(evMaxVoltage, ns5);
+                req.EVMaximumVoltageLimit = ParsePhysicalValueXml(evMaxVoltage, msgDataTypes);
                 req.EVMaximumVoltageLimit_isUsed = true;
             }
 
-            var evMaxCurrent = reqElement.Element(ns4 + "EVMaximumCurrentLimit");
+            var evMaxCurrent = reqElement.Element(msgBody + "EVMaximumCurrentLimit");
             if (evMaxCurrent != null)
             {
-                req.EVMaximumCurrentLimit = ParsePhysicalValueXml(evMaxCurrent, ns5);
+                req.EVMaximumCurrentLimit = ParsePhysicalValueXml(evMaxCurrent, msgDataTypes);
                 req.EVMaximumCurrentLimit_isUsed = true;
             }
 
-            var evMaxPower = reqElement.Element(ns4 + "EVMaximumPowerLimit");
+            var evMaxPower = reqElement.Element(msgBody + "EVMaximumPowerLimit");
             if (evMaxPower != null)
             {
-                req.EVMaximumPowerLimit = ParsePhysicalValueXml(evMaxPower, ns5);
+                req.EVMaximumPowerLimit = ParsePhysicalValueXml(evMaxPower, msgDataTypes);
                 req.EVMaximumPowerLimit_isUsed = true;
             }
 
-            var bulkCharging = reqElement.Element(ns4 + "BulkChargingComplete");
+            var bulkCharging = reqElement.Element(msgBody + "BulkChargingComplete");
             if (bulkCharging != null)
             {
                 req.BulkChargingComplete = bool.Parse(bulkCharging.Value);
                 req.BulkChargingComplete_isUsed = true;
             }
 
-            var chargingComplete = reqElement.Element(ns4 + "ChargingComplete");
+            var chargingComplete = reqElement.Element(msgBody + "ChargingComplete");
             if (chargingComplete != null)
             {
                 req.ChargingComplete = bool.Parse(chargingComplete.Value);
                 req.ChargingComplete_isUsed = true;
             }
 
-            var remainingFull = reqElement.Element(ns4 + "RemainingTimeToFullSoC");
+            var remainingFull = reqElement.Element(msgBody + "RemainingTimeToFullSoC");
             if (remainingFull != null)
             {
-                req.RemainingTimeToFullSoC = ParsePhysicalValueXml(remainingFull, ns5);
+                req.RemainingTimeToFullSoC = ParsePhysicalValueXml(remainingFull, msgDataTypes);
                 req.RemainingTimeToFullSoC_isUsed = true;
             }
 
-            var remainingBulk = reqElement.Element(ns4 + "RemainingTimeToBulkSoC");
+            var remainingBulk = reqElement.Element(msgBody + "RemainingTimeToBulkSoC");
             if (remainingBulk != null)
             {
-                req.RemainingTimeToBulkSoC = ParsePhysicalValueXml(remainingBulk, ns5);
+                req.RemainingTimeToBulkSoC = ParsePhysicalValueXml(remainingBulk, msgDataTypes);
                 req.RemainingTimeToBulkSoC_isUsed = true;
             }
 
             // Parse EVTargetVoltage (required)
-            var evTargetVoltage = reqElement.Element(ns4 + "EVTargetVoltage");
+            var evTargetVoltage = reqElement.Element(msgBody + "EVTargetVoltage");
             if (evTargetVoltage != null)
             {
-                req.EVTargetVoltage = ParsePhysicalValueXml(evTargetVoltage, ns5);
+                req.EVTargetVoltage = ParsePhysicalValueXml(evTargetVoltage, msgDataTypes);
             }
 
             return req;
         }
 
-        private static CurrentDemandResType ParseCurrentDemandResXml(XElement resElement, XNamespace ns4, XNamespace ns5)
+        private static CurrentDemandResType ParseCurrentDemandResXml(XElement resElement, XNamespace msgBody, XNamespace msgDataTypes)
         {
             var res = new CurrentDemandResType();
 
             // Parse ResponseCode
-            var responseCode = resElement.Element(ns4 + "ResponseCode");
+            var responseCode = resElement.Element(msgBody + "ResponseCode");
             if (responseCode != null)
             {
                 // Enum.Parse is case-sensitive and also accepts numeric strings. A number not
@@ -677,110 +676,110 @@ namespace V2GDecoderNet
             }
 
             // Parse DC_EVSEStatus (required)
-            var dcEvseStatus = resElement.Element(ns4 + "DC_EVSEStatus");
+            var dcEvseStatus = resElement.Element(msgBody + "DC_EVSEStatus");
             if (dcEvseStatus != null)
             {
                 res.DC_EVSEStatus = new DC_EVSEStatusType();
 
-                var notificationMaxDelay = dcEvseStatus.Element(ns5 + "NotificationMaxDelay");
+                var notificationMaxDelay = dcEvseStatus.Element(msgDataTypes + "NotificationMaxDelay");
                 if (notificationMaxDelay != null)
                     res.DC_EVSEStatus.NotificationMaxDelay = ushort.Parse(notificationMaxDelay.Value);
 
-                var evseNotification = dcEvseStatus.Element(ns5 + "EVSENotification");
+                var evseNotification = dcEvseStatus.Element(msgDataTypes + "EVSENotification");
                 if (evseNotification != null)
                     res.DC_EVSEStatus.EVSENotification = (EVSENotificationType)int.Parse(evseNotification.Value);
 
-                var evseIsolationStatus = dcEvseStatus.Element(ns5 + "EVSEIsolationStatus");
+                var evseIsolationStatus = dcEvseStatus.Element(msgDataTypes + "EVSEIsolationStatus");
                 if (evseIsolationStatus != null)
                 {
                     res.DC_EVSEStatus.EVSEIsolationStatus = (IsolationLevelType)int.Parse(evseIsolationStatus.Value);
                     res.DC_EVSEStatus.EVSEIsolationStatus_isUsed = true;
                 }
 
-                var evseStatusCode = dcEvseStatus.Element(ns5 + "EVSEStatusCode");
+                var evseStatusCode = dcEvseStatus.Element(msgDataTypes + "EVSEStatusCode");
                 if (evseStatusCode != null)
                     res.DC_EVSEStatus.EVSEStatusCode = (DC_EVSEStatusCodeType)int.Parse(evseStatusCode.Value);
             }
 
             // Parse EVSEPresentVoltage (required)
-            var evsePresentVoltage = resElement.Element(ns4 + "EVSEPresentVoltage");
+            var evsePresentVoltage = resElement.Element(msgBody + "EVSEPresentVoltage");
             if (evsePresentVoltage != null)
             {
-                res.EVSEPresentVoltage = ParsePhysicalValueXml(evsePresentVoltage, ns5);
+                res.EVSEPresentVoltage = ParsePhysicalValueXml(evsePresentVoltage, msgDataTypes);
             }
 
             // Parse EVSEPresentCurrent (required)
-            var evsePresentCurrent = resElement.Element(ns4 + "EVSEPresentCurrent");
+            var evsePresentCurrent = resElement.Element(msgBody + "EVSEPresentCurrent");
             if (evsePresentCurrent != null)
             {
-                res.EVSEPresentCurrent = ParsePhysicalValueXml(evsePresentCurrent, ns5);
+                res.EVSEPresentCurrent = ParsePhysicalValueXml(evsePresentCurrent, msgDataTypes);
             }
 
             // Parse limit achieved flags
-            var currentLimitAchieved = resElement.Element(ns4 + "EVSECurrentLimitAchieved");
+            var currentLimitAchieved = resElement.Element(msgBody + "EVSECurrentLimitAchieved");
             if (currentLimitAchieved != null)
                 res.EVSECurrentLimitAchieved = bool.Parse(currentLimitAchieved.Value);
 
-            var voltageLimitAchieved = resElement.Element(ns4 + "EVSEVoltageLimitAchieved");
+            var voltageLimitAchieved = resElement.Element(msgBody + "EVSEVoltageLimitAchieved");
             if (voltageLimitAchieved != null)
                 res.EVSEVoltageLimitAchieved = bool.Parse(voltageLimitAchieved.Value);
 
-            var powerLimitAchieved = resElement.Element(ns4 + "EVSEPowerLimitAchieved");
+            var powerLimitAchieved = resElement.Element(msgBody + "EVSEPowerLimitAchieved");
             if (powerLimitAchieved != null)
                 res.EVSEPowerLimitAchieved = bool.Parse(powerLimitAchieved.Value);
 
             // Parse optional max limit fields
-            var maxVoltageLimit = resElement.Element(ns4 + "EVSEMaximumVoltageLimit");
+            var maxVoltageLimit = resElement.Element(msgBody + "EVSEMaximumVoltageLimit");
             if (maxVoltageLimit != null)
             {
-                res.EVSEMaximumVoltageLimit = ParsePhysicalValueXml(maxVoltageLimit, ns5);
+                res.EVSEMaximumVoltageLimit = ParsePhysicalValueXml(maxVoltageLimit, msgDataTypes);
                 res.EVSEMaximumVoltageLimit_isUsed = true;
             }
 
-            var maxCurrentLimit = resElement.Element(ns4 + "EVSEMaximumCurrentLimit");
+            var maxCurrentLimit = resElement.Element(msgBody + "EVSEMaximumCurrentLimit");
             if (maxCurrentLimit != null)
             {
-                res.EVSEMaximumCurrentLimit = ParsePhysicalValueXml(maxCurrentLimit, ns5);
+                res.EVSEMaximumCurrentLimit = ParsePhysicalValueXml(maxCurrentLimit, msgDataTypes);
                 res.EVSEMaximumCurrentLimit_isUsed = true;
             }
 
-            var maxPowerLimit = resElement.Element(ns4 + "EVSEMaximumPowerLimit");
+            var maxPowerLimit = resElement.Element(msgBody + "EVSEMaximumPowerLimit");
             if (maxPowerLimit != null)
             {
-                res.EVSEMaximumPowerLimit = ParsePhysicalValueXml(maxPowerLimit, ns5);
+                res.EVSEMaximumPowerLimit = ParsePhysicalValueXml(maxPowerLimit, msgDataTypes);
                 res.EVSEMaximumPowerLimit_isUsed = true;
             }
 
             // Parse EVSEID (required)
-            var evseId = resElement.Element(ns4 + "EVSEID");
+            var evseId = resElement.Element(msgBody + "EVSEID");
             if (evseId != null)
                 res.EVSEID = evseId.Value;
 
             // Parse SAScheduleTupleID (required)
-            var saScheduleTupleId = resElement.Element(ns4 + "SAScheduleTupleID");
+            var saScheduleTupleId = resElement.Element(msgBody + "SAScheduleTupleID");
             if (saScheduleTupleId != null)
                 res.SAScheduleTupleID = byte.Parse(saScheduleTupleId.Value);
 
             // Parse MeterInfo (optional)
-            var meterInfo = resElement.Element(ns4 + "MeterInfo");
+            var meterInfo = resElement.Element(msgBody + "MeterInfo");
             if (meterInfo != null)
             {
                 res.MeterInfo = new MeterInfoType();
 
-                var meterId = meterInfo.Element(ns5 + "MeterID");
+                var meterId = meterInfo.Element(msgDataTypes + "MeterID");
                 if (meterId != null) res.MeterInfo.MeterID = meterId.Value;
 
-                var meterReading = meterInfo.Element(ns5 + "MeterReading");
+                var meterReading = meterInfo.Element(msgDataTypes + "MeterReading");
                 // MeterReading must be a non-negative integer that fits ulong.
                 if (meterReading != null) res.MeterInfo.MeterReading = ulong.Parse(meterReading.Value);
 
-                var sigMeterReading = meterInfo.Element(ns5 + "SigMeterReading");
+                var sigMeterReading = meterInfo.Element(msgDataTypes + "SigMeterReading");
                 if (sigMeterReading != null) res.MeterInfo.SigMeterReading = sbyte.Parse(sigMeterReading.Value);
 
-                var meterStatus = meterInfo.Element(ns5 + "MeterStatus");
+                var meterStatus = meterInfo.Element(msgDataTypes + "MeterStatus");
                 if (meterStatus != null) res.MeterInfo.MeterStatus = meterStatus.Value;
 
-                var tMeter = meterInfo.Element(ns5 + "TMeter");
+                var tMeter = meterInfo.Element(msgDataTypes + "TMeter");
                 if (tMeter != null) res.MeterInfo.TMeter = long.Parse(tMeter.Value);
 
                 // The flag is set even when MeterID and MeterReading are both absent.
@@ -788,7 +787,7 @@ namespace V2GDecoderNet
             }
 
             // Parse ReceiptRequired (optional)
-            var receiptRequired = resElement.Element(ns4 + "ReceiptRequired");
+            var receiptRequired = resElement.Element(msgBody + "ReceiptRequired");
             if (receiptRequired != null)
             {
                 res.ReceiptRequired = bool.Parse(receiptRequired.Value);
@@ -802,18 +801,18 @@ namespace V2GDecoderNet
         /// Missing children keep the defaults of a new PhysicalValueType. Multiplier must fit sbyte
         /// (-128 to 127) and Value must fit short (-32768 to 32767), otherwise OverflowException.
         /// </summary>
-        private static PhysicalValueType ParsePhysicalValueXml(XElement element, XNamespace ns5)
+        private static PhysicalValueType ParsePhysicalValueXml(XElement element, XNamespace msgDataTypes)
         {
             var value = new PhysicalValueType();
 
-            var multiplier = element.Element(ns5 + "Multiplier");
+            var multiplier = element.Element(msgDataTypes + "Multiplier");
             if (multiplier != null) value.Multiplier = sbyte.Parse(multiplier.Value);
 
-            var unit = element.Element(ns5 + "Unit");
+            var unit = element.Element(msgDataTypes + "Unit");
             // Any integer is accepted as a unit because the cast is not range-checked.
             if (unit != null) value.Unit = (UnitSymbolType)int.Parse(unit.Value);
 
-            var valueElement = element.Element(ns5 + "Value");
+            var valueElement = element.Element(msgDataTypes + "Value");
             if (valueElement != null) value.Value = short.Parse(valueElement.Value);
 
             return value;
