@@ -97,12 +97,10 @@ namespace V2GDecoderNet
                 }
                 
                 // Output EXI data
-                bool isRedirected = Console.IsOutputRedirected;
-                
                 // Binary bytes are written only when stdout is redirected, so "-encode file >
                 // out.exi" gives raw EXI while a terminal gets uppercase hex with no separators,
                 // for example bytes 0x80 0x98 print as "8098".
-                if (isRedirected)
+                if (Console.IsOutputRedirected)
                 {
                     // Output as binary when redirected to file
                     var stdout = Console.OpenStandardOutput();

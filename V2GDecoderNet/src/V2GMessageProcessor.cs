@@ -84,8 +84,7 @@ namespace V2GDecoderNet
                     var sessionId = header.Element(msgHeader + "SessionID")?.Value;
                     if (!string.IsNullOrEmpty(sessionId))
                     {
-                        var sessionText = FormatSessionId(sessionId);
-                        analysis.AppendLine($"SessionID: {sessionText}");
+                        analysis.AppendLine($"SessionID: {FormatSessionId(sessionId)}");
                     }
                 }
                 analysis.AppendLine();

@@ -47,13 +47,13 @@ namespace V2GDecoderNet.EXI
                 }
                 
                 // How many bits can we read from current buffer
-                int bitsToRead = Math.Min(numBits, (int)_stream.Capacity);
+                int bitsToRead = Math.Min(numBits, _stream.Capacity);
                 
                 // Extract bits from MSB side
                 int mask = (255 >> (8 - bitsToRead));
                 // Takes the highest unread bits: with Capacity 5 and 3 wanted, it shifts right by
                 // 2 and masks with 0x07.
-                int bits = (_stream.Buffer >> ((int)_stream.Capacity - bitsToRead)) & mask;
+                int bits = (_stream.Buffer >> (_stream.Capacity - bitsToRead)) & mask;
                 
                 // Add to input value
                 input = (input << bitsToRead) | bits;

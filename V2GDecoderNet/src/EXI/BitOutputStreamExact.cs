@@ -31,7 +31,7 @@ namespace V2GDecoderNet.EXI
             while (numBits > 0)
             {
                 // How many bits can we write to the buffer
-                int bitsToWrite = Math.Min(numBits, (int)_stream.Capacity);
+                int bitsToWrite = Math.Min(numBits, _stream.Capacity);
                 
                 // Create bit mask for the value - (1 << i) - 1
                 int mask = (255 >> (8 - bitsToWrite));

@@ -79,7 +79,7 @@ namespace V2GDecoderNet.EXI
             stream.WriteNBitUnsignedInteger(1, 0);  // has content
             // The length is written as a variable-length unsigned integer and not as a fixed-width
             // field, so the decoder has to read it the same way.
-            stream.WriteUnsignedInteger((uint)sessionBytes.Length);  // length
+            stream.WriteUnsignedInteger(sessionBytes.Length);  // length
             
             // Octets content
             WriteBytes(stream, sessionBytes);
@@ -427,12 +427,12 @@ namespace V2GDecoderNet.EXI
                 stream.WriteNBitUnsignedInteger(1, 1); // Sign bit: 1 = negative 
                 // Negative values are stored as -(v+1) behind a sign bit. For example, -3 becomes
                 // sign 1 and magnitude 2, and -1 becomes sign 1 and magnitude 0.
-                stream.WriteUnsignedInteger((uint)(-(value + 1)));
+                stream.WriteUnsignedInteger(-(value + 1));
             }
             else
             {
                 stream.WriteNBitUnsignedInteger(1, 0); // Sign bit: 0 = positive/zero
-                stream.WriteUnsignedInteger((uint)value);
+                stream.WriteUnsignedInteger(value);
             }
         }
         
@@ -448,12 +448,12 @@ namespace V2GDecoderNet.EXI
                 stream.WriteNBitUnsignedInteger(1, 1); // Sign bit: 1 = negative 
                 // The same mapping is used here. For example, -100 is written as sign 1 and
                 // magnitude 99.
-                stream.WriteUnsignedInteger((uint)(-(value + 1)));
+                stream.WriteUnsignedInteger(-(value + 1));
             }
             else
             {
                 stream.WriteNBitUnsignedInteger(1, 0); // Sign bit: 0 = positive/zero
-                stream.WriteUnsignedInteger((uint)value);
+                stream.WriteUnsignedInteger(value);
             }
         }
         
@@ -638,11 +638,9 @@ namespace V2GDecoderNet.EXI
             stream.WriteNBitUnsignedInteger(2, (int)status.EVSENotification);  // Enum directly
             stream.WriteNBitUnsignedInteger(1, 0);   // Enum boundary bit
             
-            bool hasEVSEIsolationStatus = status.EVSEIsolationStatus_isUsed;
-            
             // The isolation-status flag decides which event code comes first. Present writes 00
             // followed by 3 bits, and absent writes 01.
-            if (hasEVSEIsolationStatus)
+            if (status.EVSEIsolationStatus_isUsed)
             {
                 // Optional element present: 00 + enumeration
                 stream.WriteNBitUnsignedInteger(2, 0);   // 00 for present
@@ -688,7 +686,7 @@ namespace V2GDecoderNet.EXI
                 // It is written plus 2, since 0 and 1 stand for string table hits.
                 byte[] strBytes = System.Text.Encoding.UTF8.GetBytes(str);
                 stream.WriteNBitUnsignedInteger(1, 0);  // String table event
-                stream.WriteUnsignedInteger((uint)strBytes.Length + 2);
+                stream.WriteUnsignedInteger(strBytes.Length + 2);
                 WriteBytes(stream, strBytes);
             }
         }
