@@ -280,7 +280,7 @@ namespace V2GDecoderNet
         }
     }
 
-    // Define DecodeResult class that V2GMessageProcessor expects
+    // What V2GMessageProcessor.DecodeExiMessage returns
     public class DecodeResult
     {
         public bool Success { get; set; }
